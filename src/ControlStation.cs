@@ -3,8 +3,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows.Forms;
 using Broadcaster.Properties;
-using Broadcaster.Src.Controller;
-using Broadcaster.Src.Page.Transmission;
 using static System.Environment;
 using Color = System.Drawing.Color;
 using FontFamily = System.Drawing.FontFamily;

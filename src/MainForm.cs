@@ -251,7 +251,7 @@ namespace Broadcaster
             VersionCheck();
         }
 
-        string Title = AI.GetLang() == "RUSSIAN" ? "Волнорез - Транслятор" : "Talnotra - Broadcaster";
+        internal static string Title = AI.GetLang() == "RUSSIAN" ? "Волнорез - Транслятор" : "Talnotra - Broadcaster";
         string Title_radio = AI.GetLang() == "RUSSIAN" ? "Волнорез" : "Talnotra";
         protected void InitializeText()
         {

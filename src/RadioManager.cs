@@ -172,7 +172,7 @@ namespace Broadcaster
             {
             using (var stream = WebRequest.Create(urlRadio).GetResponse().GetResponseStream())
                 {
-                    Logger.log.Info("Start write stream");
+                    Logger.Log.Info("Start write stream");
                     byte[] buffer = new byte[bufferSize];
                     int read;
                     while ((read = stream.Read(buffer, offset, buffer.Length)) > 0 && Start == true)
@@ -224,7 +224,7 @@ namespace Broadcaster
                             waveOut.Init(blockAlignedStream);
                             waveOut.Play();
                             Console.WriteLine("PlaybackState "+ waveOut.PlaybackState.ToString());
-                            Logger.log.Info("Start listen");
+                            Logger.Log.Info("Start listen");
                         }
                     }
 
@@ -237,7 +237,7 @@ namespace Broadcaster
                     
                         if (Start)
                         {
-                            Logger.log.Error("Disconnect");
+                            Logger.Log.Error("Disconnect");
                             // Clears Start and schedules a restart in five seconds.
                             StartRePlay(); 
                             OnLoadProcess?.Invoke(this, new EventArgs());
@@ -278,7 +278,7 @@ namespace Broadcaster
         {
             if (!StartPlaying)
                 return;
-            Logger.log.Info("Stop listen radio");
+            Logger.Log.Info("Stop listen radio");
             // Cleared before stopping the output so the playing thread does not treat this stop as
             // a drop and schedule a replay.
             Start = false;
