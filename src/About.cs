@@ -16,7 +16,7 @@ namespace Broadcaster
 
             Text = _T.Get(Text);
             labelName.Text = MainForm.Title;
-            labelVersion.Text = _T.Get("Version") + " " + Application.ProductVersion;
+            labelVersion.Text = _T.Get("Version") + " " + ProductVersion;
         }
 
         protected override void Dispose(bool disposing)

@@ -2,7 +2,7 @@
 // here): the HTTP API /mapp-listener/<function>, a websocket per station (/live/<id>) for
 // broadcasting and listening, the stations' MP3 streams, their logos and the update installer.
 // Users, stations and the latest version come from data/data.json; the rest is kept in memory.
-// Start: dotnet run --project stubs/server -- --urls http://127.0.0.1:5080 [--recordings DIR]
+// Start: dotnet run --project stubs/server -- --urls http://127.0.0.1:5080 [--recordings DIR] [--data DIR]
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -11,7 +11,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 var app = WebApplication.CreateBuilder(args).Build();
-string strDataDir = Path.Combine(AppContext.BaseDirectory, "data");
+string strDataDir = app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data");
 string strRecordings = app.Configuration["recordings"] ?? "recordings";
 var data = JsonSerializer.Deserialize<Data>(File.ReadAllText(Path.Combine(strDataDir, "data.json")))!;
 

@@ -3,15 +3,15 @@
 using System;
 using System.Reflection;
 
-[assembly: AssemblyVersion("2.0.0")]
-[assembly: AssemblyFileVersion("2.0.0")]
-[assembly: AssemblyInformationalVersion("2.0.0")]
+[assembly: AssemblyVersion("2.0.0.0")]
+[assembly: AssemblyFileVersion("2.0.0.0")]
+[assembly: AssemblyInformationalVersion("2.0.0.0")]
 [assembly: AssemblyProduct("Broadcaster")]
 
 static class Update
 {
     static void Main()
     {
-        Console.WriteLine("Broadcaster update 2.0.0: nothing to install (stand-in installer)");
+        Console.WriteLine("Broadcaster update 2.0.0.0: nothing to install (stand-in installer)");
     }
 }

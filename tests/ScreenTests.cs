@@ -1,0 +1,227 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using static Broadcaster.Tests.Ui;
+
+namespace Broadcaster.Tests
+{
+    /* start, log in, saved login, station list, menus: through MainForm as Program starts it */
+    [Collection("server")]
+    public class ScreenTests
+    {
+        private readonly StubServer server;
+
+        public ScreenTests(StubServer server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public void StartWithoutSavedLoginShowsLoginScreenInRussian()
+        {
+            SaveState("", "");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("ru-RU");
+            try
+            {
+                MainForm form = Open();
+                Assert.True(Field<LoginForm>(form, "loginForm").Visible);
+                Assert.False(Field<StationForm>(form, "stationForm").Visible);
+                Assert.Equal("Транслятор", Field<ToolStripMenuItem>(form, "toolStripMenuItem1").Text);
+                Assert.Equal("Закрыть программу", Field<ToolStripMenuItem>(form, "toolStripMenuItem6").Text);
+                Close(form);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        private static void LogIn(MainForm form, string strLogin, string strPassword)
+        {
+            LoginForm loginForm = Field<LoginForm>(form, "loginForm");
+            Field<TextBox>(loginForm, "textBoxLogin").Text = strLogin;
+            Field<TextBox>(loginForm, "textBoxPassword").Text = strPassword;
+            Field<Button>(loginForm, "buttonLogin").PerformClick();
+        }
+
+        private static Control.ControlCollection Cards(MainForm form)
+        {
+            return Field<Panel>(Field<StationForm>(form, "stationForm"), "panelListStation").Controls;
+        }
+
+        [Fact]
+        public void RightLoginShowsStationCardsAndSavesLoginWithHash()
+        {
+            SaveState("", "");
+            MainForm form = Open();
+            LogIn(form, strLogin, strPassword);
+
+            Assert.True(Pump(() => Cards(form).Count == 2));
+            Assert.True(Field<StationForm>(form, "stationForm").Visible);
+            Assert.Equal(new[] { "Morning Wave", "Night Jazz" }, Cards(form).Cast<ControlStation>().Select(c => c.labelNameStation.Text));
+            Assert.Equal(strLogin, AI.GetRegValue("login"));
+            Assert.Equal(AI.Hash(strPassword), AI.GetRegValue("password"));
+            Close(form);
+        }
+
+        [Fact]
+        public void WrongPasswordShowsLoginError()
+        {
+            SaveState("", "");
+            MainForm form = Open();
+            LogIn(form, strLogin, "wrong");
+            Label labelError = Field<Label>(Field<LoginForm>(form, "loginForm"), "labelLoginError");
+
+            Assert.True(Pump(() => labelError.Visible));
+            Assert.Equal("Wrong login or password", labelError.Text);
+            Assert.Equal("", AI.GetRegValue("login"));
+            Close(form);
+        }
+
+        [Fact]
+        public void EmptyPasswordShowsItsErrorAndSendsNoRequest()
+        {
+            SaveState("", "");
+            // a request to this host would fail and show the login error
+            Properties.Settings.Default["BetaTalnotraHost"] = "127.0.0.1:1";
+            try
+            {
+                MainForm form = Open();
+                LogIn(form, strLogin, "");
+                LoginForm loginForm = Field<LoginForm>(form, "loginForm");
+
+                Pump(() => false, 2);
+                Assert.True(Field<Label>(loginForm, "labelPasswordEmpty").Visible);
+                Assert.False(Field<Label>(loginForm, "labelLoginEmpty").Visible);
+                Assert.False(Field<Label>(loginForm, "labelLoginError").Visible);
+                Close(form);
+            }
+            finally
+            {
+                Properties.Settings.Default["BetaTalnotraHost"] = server.strHost;
+            }
+        }
+
+        [Fact]
+        public void SavedLoginLogsInAtStart()
+        {
+            SaveState(strLogin, strPassword);
+            MainForm form = Open();
+
+            Assert.True(Field<LoggingIn>(form, "loggingIn").Visible);
+            Assert.True(Pump(() => Cards(form).Count == 2));
+            Assert.Equal(strLogin, AI.GetLogin());
+            Close(form);
+        }
+
+        [Fact]
+        public void RefusedSavedLoginShowsLoginScreenWithError()
+        {
+            SaveState(strLogin, "changed");
+            MainForm form = Open();
+            LoginForm loginForm = Field<LoginForm>(form, "loginForm");
+
+            Assert.True(Pump(() => Field<Label>(loginForm, "labelLoginError").Visible));
+            Assert.True(loginForm.Visible);
+            Close(form);
+        }
+
+        [Fact]
+        public void StationLackingFieldKeepsCacheCountsDownAndAsksAgain()
+        {
+            SaveState("", "");
+            MainForm form = Open();
+            StationForm stationForm = Field<StationForm>(form, "stationForm");
+            string strCache = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\VBroadcaster\\Station\\StationList";
+            File.WriteAllText(strCache, "{\"channels\":[]}");
+            AI.SetLoginAndPassword(strLogin, AI.Hash(strPassword));
+
+            stationForm.OnGetUserChannelsOK("{\"result\":\"OK\",\"channels\":[{\"id\":\"101\",\"title\":\"Morning Wave\",\"lang\":\"RUSSIAN\",\"listeners\":1,"
+                + "\"logo_url\":\"http://" + server.strHost + "/logos/morning.png\",\"mark\":\"4\",\"online\":false}]}");
+
+            Assert.Empty(Cards(form));
+            Assert.Equal("{\"channels\":[]}", File.ReadAllText(strCache));
+            Label labelError = Field<Label>(stationForm, "labelStationsError");
+            Assert.True(Pump(() => labelError.Text == "The connection is broken", 5));
+            // when the countdown ends the list is asked again, and the server's answer makes the cards
+            Assert.True(Pump(() => Cards(form).Count == 2));
+            Close(form);
+        }
+
+        [Fact]
+        public void ReplaceAccountClearsSavedLoginAndShowsLoginScreen()
+        {
+            SaveState(strLogin, strPassword);
+            MainForm form = Open();
+            Assert.True(Pump(() => Cards(form).Count == 2));
+
+            Field<ToolStripMenuItem>(form, "toolStripMenuAkkaunt").PerformClick();
+
+            Assert.True(Field<LoginForm>(form, "loginForm").Visible);
+            Assert.Equal("", AI.GetRegValue("login"));
+            Assert.Equal("", AI.GetRegValue("password"));
+            Close(form);
+        }
+
+        [Fact]
+        public void NewerVersionShowsUpdateMenu()
+        {
+            SaveState("", "");
+            MainForm form = Open();
+            ToolStripMenuItem menuUpdate = Field<ToolStripMenuItem>(form, "toolStripMenuItem");
+
+            Assert.True(Pump(() => menuUpdate.Available));
+            Close(form);
+        }
+
+        [Fact]
+        public void SameVersionKeepsUpdateMenuHidden()
+        {
+            string strData = Path.Combine(Path.GetTempPath(), "broadcaster-data-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(strData);
+            string strJson = File.ReadAllText(Path.Combine(StubServer.strRepo, "stubs", "server", "data", "data.json"));
+            File.WriteAllText(Path.Combine(strData, "data.json"), strJson.Replace("\"version\": \"2.0.0.0\"", "\"version\": \"1.0.0.0\""));
+            using (StubServer sameVersion = StubServer.WithData(strData))
+            {
+                Properties.Settings.Default["BetaTalnotraHost"] = sameVersion.strHost;
+                try
+                {
+                    SaveState("", "");
+                    MainForm form = Open();
+                    Pump(() => false, 3);
+                    Assert.False(Field<ToolStripMenuItem>(form, "toolStripMenuItem").Available);
+                    Close(form);
+                }
+                finally
+                {
+                    Properties.Settings.Default["BetaTalnotraHost"] = server.strHost;
+                }
+            }
+        }
+
+        [Fact]
+        public void LogWindowShowsLoggedLine()
+        {
+            string strLine = "probe " + Guid.NewGuid();
+            Logger.Log.Info(strLine);
+
+            using (LogInfo logInfo = new LogInfo())
+                Assert.Contains("INFO " + strLine, Field<TextBox>(logInfo, "textBoxLog").Text);
+        }
+
+        [Fact]
+        public void AboutShowsNameAndVersion()
+        {
+            using (About about = new About())
+            {
+                Assert.Equal(MainForm.Title, Field<Label>(about, "labelName").Text);
+                Assert.Equal("Version 1.0.0.0", Field<Label>(about, "labelVersion").Text);
+            }
+        }
+    }
+}
