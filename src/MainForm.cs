@@ -33,7 +33,7 @@ namespace Broadcaster
         protected VClient vcTalnotra;
         private string Version = "";
         private string LinkVersion = "";
-        private string path_update = "\\VBroadcaster\\Update.exe";
+        private string path_update = Path.Combine("VBroadcaster", "Update.exe");
         private string PathUpdate = "";
         /// <summary>
         /// Обработчик события проверки обновления
@@ -219,7 +219,9 @@ namespace Broadcaster
 
         public MainForm()
         {
-            PathUpdate = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + path_update;
+            // the installer is started by its path, so it takes the platform's separator
+            PathUpdate = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), path_update);
+            Directory.CreateDirectory(Path.GetDirectoryName(PathUpdate));
             OnUpdate += (s, e) =>
             {
                 this.BeginInvoke(new MethodInvoker(() =>
@@ -498,7 +500,6 @@ namespace Broadcaster
                 bcForm.btnStart.Text = _T.Get("Start");
                 bcForm.DisconnectStation(true);
                 AI.SetRegValue("stationSelected", "false");
-                ClearLoginForm();
             }
 
             AI.SetRegValue("BroadcastStarted", "false");
@@ -506,6 +507,7 @@ namespace Broadcaster
             AI.SetRegValue("password", "");
             AI.SetLoginAndPassword("", "");
 
+            ClearLoginForm();
             ShowLoginForm();
         }
 

@@ -154,15 +154,19 @@ namespace Broadcaster.Tests
         }
 
         [Fact]
-        public void ReplaceAccountClearsSavedLoginAndShowsLoginScreen()
+        public void ReplaceAccountClearsSavedLoginAndShowsEmptyLoginScreen()
         {
-            SaveState(strLogin, strPassword);
+            SaveState("", "");
             MainForm form = Open();
+            LogIn(form, strLogin, strPassword);
             Assert.True(Pump(() => Cards(form).Count == 2));
 
             Field<ToolStripMenuItem>(form, "toolStripMenuAkkaunt").PerformClick();
 
-            Assert.True(Field<LoginForm>(form, "loginForm").Visible);
+            LoginForm loginForm = Field<LoginForm>(form, "loginForm");
+            Assert.True(loginForm.Visible);
+            Assert.Equal("", Field<TextBox>(loginForm, "textBoxLogin").Text);
+            Assert.Equal("", Field<TextBox>(loginForm, "textBoxPassword").Text);
             Assert.Equal("", AI.GetRegValue("login"));
             Assert.Equal("", AI.GetRegValue("password"));
             Close(form);

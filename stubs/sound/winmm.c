@@ -19,6 +19,7 @@
 
 #define MMSYSERR_NOERROR 0
 #define MMSYSERR_ERROR 1
+#define MMSYSERR_INVALHANDLE 5
 #define WHDR_DONE 0x1
 #define WHDR_PREPARED 0x2
 #define WHDR_INQUEUE 0x10
@@ -229,24 +230,32 @@ int waveInOpen(void **phWaveIn, intptr_t uDeviceID, WAVEFORMATEX *format, WaveCa
 
 int waveInPrepareHeader(Device *d, WAVEHDR *h, int size)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     h->dwFlags |= WHDR_PREPARED;
     return MMSYSERR_NOERROR;
 }
 
 int waveInUnprepareHeader(Device *d, WAVEHDR *h, int size)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     h->dwFlags &= ~WHDR_PREPARED;
     return MMSYSERR_NOERROR;
 }
 
 int waveInAddBuffer(Device *d, WAVEHDR *h, int size)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     Enqueue(d, h);
     return MMSYSERR_NOERROR;
 }
 
 int waveInStart(Device *d)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     if (!d->bThread)
     {
         d->bRunning = 1;
@@ -257,12 +266,16 @@ int waveInStart(Device *d)
 
 int waveInStop(Device *d)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     StopThread(d);
     return MMSYSERR_NOERROR;
 }
 
 int waveInReset(Device *d)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     StopThread(d);
     d->nQueued = 0;
     return MMSYSERR_NOERROR;
@@ -270,6 +283,8 @@ int waveInReset(Device *d)
 
 int waveInClose(Device *d)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     StopThread(d);
     free(d->wav);
     free(d);
@@ -315,24 +330,32 @@ int waveOutOpen(void **phWaveOut, intptr_t uDeviceID, WAVEFORMATEX *format, Wave
 
 int waveOutPrepareHeader(Device *d, WAVEHDR *h, int size)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     h->dwFlags |= WHDR_PREPARED;
     return MMSYSERR_NOERROR;
 }
 
 int waveOutUnprepareHeader(Device *d, WAVEHDR *h, int size)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     h->dwFlags &= ~WHDR_PREPARED;
     return MMSYSERR_NOERROR;
 }
 
 int waveOutWrite(Device *d, WAVEHDR *h, int size)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     Enqueue(d, h);
     return MMSYSERR_NOERROR;
 }
 
 int waveOutPause(Device *d)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&d->lock);
     d->bPaused = 1;
     pthread_mutex_unlock(&d->lock);
@@ -341,6 +364,8 @@ int waveOutPause(Device *d)
 
 int waveOutRestart(Device *d)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&d->lock);
     d->bPaused = 0;
     pthread_cond_signal(&d->wake);
@@ -351,6 +376,8 @@ int waveOutRestart(Device *d)
 /* returns every queued buffer as done */
 int waveOutReset(Device *d)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     WAVEHDR *pending[MAX_QUEUE];
     pthread_mutex_lock(&d->lock);
     int n = d->nQueued;
@@ -365,6 +392,8 @@ int waveOutReset(Device *d)
 
 int waveOutClose(Device *d)
 {
+    if (d == NULL)
+        return MMSYSERR_INVALHANDLE;
     StopThread(d);
     if (d->speaker != NULL)
         fclose(d->speaker);
