@@ -236,9 +236,16 @@ namespace Broadcaster.Tests
             Assert.False(stream.PageOut(out OggPage none, true));
         }
 
-        private static List<RadioStation> OpenRadio(MainForm form)
+        /* the speaker stand-in writes to a new file; logged in, the menu shows the radio tiles */
+        private static List<RadioStation> OpenRadio(out MainForm form, out string strSpeaker)
         {
-            Assert.True(Pump(() => Cards(form).Count == 2));
+            strSpeaker = Path.GetTempFileName();
+            File.Delete(strSpeaker);
+            Environment.SetEnvironmentVariable("STUB_SPEAKER_PCM", strSpeaker);
+            SaveState(strLogin, strPassword);
+            form = Open();
+            MainForm opened = form;
+            Assert.True(Pump(() => Cards(opened).Count == 2));
             Field<ToolStripMenuItem>(form, "ToolStripMenuItemPlayRadio").PerformClick();
             FlowLayoutPanel panelTiles = Field<FlowLayoutPanel>(Field<ListRadio>(form, "listRadio"), "panelListRadio");
             Assert.True(Pump(() => panelTiles.Controls.Count == 3));
@@ -248,12 +255,7 @@ namespace Broadcaster.Tests
         [Fact]
         public void RadioTileClickShowsTrackAndPlaysStream()
         {
-            string strSpeaker = Path.GetTempFileName();
-            File.Delete(strSpeaker);
-            Environment.SetEnvironmentVariable("STUB_SPEAKER_PCM", strSpeaker);
-            SaveState(strLogin, strPassword);
-            MainForm form = Open();
-            List<RadioStation> tiles = OpenRadio(form);
+            List<RadioStation> tiles = OpenRadio(out MainForm form, out string strSpeaker);
             Assert.Equal(new[] { "Morning Wave", "Night Jazz", "City Talk" }, tiles.Select(t => t.NameRadio.Text));
 
             Call(tiles.First(t => t.idRadio.Text == "101"), "ImageRadio_Click", null, EventArgs.Empty);
@@ -270,12 +272,7 @@ namespace Broadcaster.Tests
         [Fact]
         public void OfflineRadioSaysSoPlaysNothingAndBackwardShowsLogin()
         {
-            string strSpeaker = Path.GetTempFileName();
-            File.Delete(strSpeaker);
-            Environment.SetEnvironmentVariable("STUB_SPEAKER_PCM", strSpeaker);
-            SaveState(strLogin, strPassword);
-            MainForm form = Open();
-            List<RadioStation> tiles = OpenRadio(form);
+            List<RadioStation> tiles = OpenRadio(out MainForm form, out string strSpeaker);
 
             Call(tiles.First(t => t.idRadio.Text == "201"), "ImageRadio_Click", null, EventArgs.Empty);
 
