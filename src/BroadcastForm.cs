@@ -147,7 +147,6 @@ namespace Broadcaster
                 BeginInvoke(new MethodInvoker(StartBroadcast));
                 return;
             }
-            broadcastManager.fVolumeMult = trackBarVolume.Value / 100f;
             broadcastManager.StartBroadcast(0);
             SetBroadcastStarted(true);
         }
@@ -175,7 +174,6 @@ namespace Broadcaster
                 InitBroadcast();
                 return;
             }
-            broadcastManager.fVolumeMult = trackBarVolume.Value / 100f;
             broadcastManager.StartBroadcast(0, nBitRate);
             SetBroadcastStarted(true);
         }
