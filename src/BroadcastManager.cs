@@ -157,6 +157,7 @@ namespace Broadcaster
 			// Each connection gets a new random Ogg serial. The header is sent with the first
 			// audio after login.
 			oggStream = new OggStream(new Random().Next());
+			BufferDataSize = 0;
 			bOGGHeaderSent = false;
 
 			return "";
@@ -676,6 +677,7 @@ namespace Broadcaster
 			bOGGHeaderSent = false;
 
 			oggStream = new OggStream(new Random().Next());
+			BufferDataSize = 0;
 		}
 
 

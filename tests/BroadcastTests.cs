@@ -52,9 +52,9 @@ namespace Broadcaster.Tests
         }
 
         /* the pages of a recording, each CRC checked: their flags and whole packets */
-        private static List<(int nFlags, List<byte[]> packets)> ReadPages(byte[] data)
+        private static List<(int nFlags, int nSerial, List<byte[]> packets)> ReadPages(byte[] data)
         {
-            var pages = new List<(int, List<byte[]>)>();
+            var pages = new List<(int, int, List<byte[]>)>();
             for (int nPos = 0; nPos < data.Length;)
             {
                 Assert.Equal("OggS", System.Text.Encoding.ASCII.GetString(data, nPos, 4));
@@ -75,10 +75,29 @@ namespace Broadcaster.Tests
                         packet.Clear();
                     }
                 }
-                pages.Add((header[5], packets));
+                pages.Add((header[5], BitConverter.ToInt32(header, 14), packets));
                 nPos += header.Length + body.Length;
             }
             return pages;
+        }
+
+        /* the streams recorded since nFrom: each a run of whole pages that begins with its own OpusHead page */
+        private static List<List<byte[]>> ReadStreams(string strRecording, long nFrom)
+        {
+            var streams = new List<List<byte[]>>();
+            int nSerial = 0;
+            foreach (var page in ReadPages(File.ReadAllBytes(strRecording).Skip((int)nFrom).ToArray()))
+            {
+                if (page.nFlags == 0x02)
+                {
+                    Assert.Equal("OpusHead", System.Text.Encoding.ASCII.GetString(page.packets.Single(), 0, 8));
+                    nSerial = page.nSerial;
+                    streams.Add(new List<byte[]>());
+                }
+                Assert.Equal(nSerial, page.nSerial);
+                streams.Last().AddRange(page.packets);
+            }
+            return streams;
         }
 
         [Fact]
@@ -112,15 +131,30 @@ namespace Broadcaster.Tests
             Pump(() => false, 1);
             Assert.Equal(nStopped, Length(strRecording));
 
-            var pages = ReadPages(File.ReadAllBytes(strRecording).Skip((int)nStart).ToArray());
-            Assert.Equal(0x02, pages[0].nFlags);
-            Assert.Equal("OpusHead", System.Text.Encoding.ASCII.GetString(pages[0].packets.Single(), 0, 8));
-            Assert.Equal("OpusTags", System.Text.Encoding.ASCII.GetString(pages[1].packets[0], 0, 8));
+            // Start again on one connection, then Replace station and a station of lower bit rate:
+            // each new stream carries nothing unsent of the one before
+            bcForm.btnStart.PerformClick();
+            Assert.True(Pump(() => Length(strRecording) > nStopped + 20000));
+            Field<ToolStripMenuItem>(form, "toolStripMenuStation").PerformClick();
+            Assert.True(Pump(() => Cards(form).Count == 2));
+            card = Cards(form).Cast<ControlStation>().First(c => c.labelNameStation.Text == "Night Jazz");
+            Call(card, "pbBroadcast_Click", null, EventArgs.Empty);
+            Assert.True(Pump(() => Field<Panel>(bcForm, "panelBroadcast").Enabled));
+            string strJazz = Path.Combine(server.strRecordings, "102.ogg");
+            long nJazz = Length(strJazz);
+            bcForm.btnStart.PerformClick();
+            Assert.True(Pump(() => Length(strJazz) > nJazz + 10000));
+            Assert.Equal("Stop", bcForm.btnStart.Text);
+            Assert.Single(ReadStreams(strJazz, nJazz));
+
+            var streams = ReadStreams(strRecording, nStart);
+            Assert.Equal(2, streams.Count);
+            Assert.Equal("OpusTags", System.Text.Encoding.ASCII.GetString(streams[0][1], 0, 8));
             // the device stand-in's 440 Hz tone comes back out of the Opus packets
             IOpusDecoder decoder = OpusCodecFactory.CreateDecoder(48000, 2);
             short[] pcm = new short[960 * 2];
             int nPeak = 0;
-            foreach (byte[] packet in pages.Skip(2).SelectMany(p => p.packets).Take(20))
+            foreach (byte[] packet in streams[0].Skip(2).Take(20))
             {
                 Assert.Equal(960, decoder.Decode(packet, pcm, 960));
                 nPeak = Math.Max(nPeak, pcm.Max(s => Math.Abs((int)s)));
