@@ -7,7 +7,10 @@
  *  - waveOut takes written buffers at their play rate, appends their PCM to the file named by
  *    STUB_SPEAKER_PCM (if set) and reports each one done (WOM_DONE).
  *  - ACM decodes MP3 frames to 16-bit PCM with libmpg123.
+ * A real device's threads don't keep the program alive: once Mono shuts down (asked through the
+ * mono executable's export, found with dlsym), no callback is made and the device threads end.
  */
+#include <dlfcn.h>
 #include <math.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -100,14 +103,26 @@ static void Enqueue(Device *d, WAVEHDR *h)
     pthread_mutex_unlock(&d->lock);
 }
 
-/* waits until a buffer is queued and the device runs; NULL once it stops */
+/* Mono (found with dlsym) is shutting down: a device calls back no more and its threads end */
+static int ShuttingDown(void)
+{
+    int (*isShuttingDown)(void) = dlsym(RTLD_DEFAULT, "mono_runtime_is_shutting_down");
+    return isShuttingDown != NULL && isShuttingDown();
+}
+
+/* waits until a buffer is queued and the device runs; NULL once it stops or Mono shuts down */
 static WAVEHDR *Dequeue(Device *d)
 {
     WAVEHDR *h = NULL;
     pthread_mutex_lock(&d->lock);
-    while (d->bRunning && (d->nQueued == 0 || d->bPaused))
-        pthread_cond_wait(&d->wake, &d->lock);
-    if (d->bRunning)
+    while (d->bRunning && (d->nQueued == 0 || d->bPaused) && !ShuttingDown())
+    {
+        struct timespec until;
+        clock_gettime(CLOCK_REALTIME, &until);
+        until.tv_sec += 1;
+        pthread_cond_timedwait(&d->wake, &d->lock, &until);
+    }
+    if (d->bRunning && !ShuttingDown())
     {
         h = d->queue[0];
         memmove(d->queue, d->queue + 1, --d->nQueued * sizeof(WAVEHDR *));
@@ -128,7 +143,8 @@ static void Pace(struct timespec *next, uint32_t nBytes, const WAVEFORMATEX *for
 static void Finish(Device *d, void *handle, WAVEHDR *h, uint32_t message)
 {
     h->dwFlags = (h->dwFlags & ~WHDR_INQUEUE) | WHDR_DONE;
-    d->callback(handle, message, d->instance, h, 0);
+    if (!ShuttingDown())
+        d->callback(handle, message, d->instance, h, 0);
 }
 
 static void StopThread(Device *d)
