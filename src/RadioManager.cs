@@ -280,7 +280,8 @@ namespace Broadcaster
                 return;
             Logger.Log.Info("Stop listen radio");
             // Cleared before stopping the output so the playing thread does not treat this stop as
-            // a drop and schedule a replay.
+            // a drop and schedule a replay; it is waited for, so the next station's Start is never
+            // seen by it.
             Start = false;
           
             waveOut.Stop();
@@ -288,6 +289,7 @@ namespace Broadcaster
             if (ms != null)
             ms.Dispose();
             ms = null;
+            playingThread?.Join();
           
             wsTalnotra.Dispose();
             wsTalnotra = null;

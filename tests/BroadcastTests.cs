@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using Concentus;
 using NAudio.Wave;
@@ -300,6 +303,18 @@ namespace Broadcaster.Tests
             // the decoded 440 Hz tone, not silence
             byte[] pcm = File.ReadAllBytes(strSpeaker);
             Assert.InRange(Enumerable.Range(0, pcm.Length / 2).Max(i => Math.Abs((int)BitConverter.ToInt16(pcm, i * 2))), 10000, 20000);
+
+            // another tile while this one plays: the user's stop is not taken for a drop (no restart)
+            long nLogMark = Length(Logger.Log.strLogFile);
+            Thread playing = Field<Thread>(Field<RadioManager>(listRadio, "radioManager"), "playingThread");
+            Call(tiles.First(t => t.idRadio.Text == "102"), "ImageRadio_Click", null, EventArgs.Empty);
+            Assert.False(playing.IsAlive);
+            Assert.True(Pump(() => Field<Label>(listRadio, "labelTrack").Text == "Blue Hour"));
+            Pump(() => false, 5);
+            string strLog = Encoding.UTF8.GetString(File.ReadAllBytes(Logger.Log.strLogFile).Skip((int)nLogMark).ToArray());
+            Assert.Single(Regex.Matches(strLog, "Stop listen radio"));
+            Assert.Contains("Start listen", strLog);
+            Assert.DoesNotContain("Disconnect", strLog);
             Close(form);
         }
 
