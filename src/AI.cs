@@ -67,27 +67,28 @@ namespace Broadcaster {
         /* Функции для чтения/записи в реестр */
         /* устанавливает значение в редактор реестра */
         public static void SetRegValue(string strName, string strValue) {
-            RegistryKey _rk = Registry.CurrentUser.OpenSubKey("Software", true);
-
-            _rk.CreateSubKey(Properties.Settings.Default.AppName);
-            _rk.OpenSubKey(Properties.Settings.Default.AppName, true).SetValue(strName, strValue);
+            using (RegistryKey _rk = Registry.CurrentUser.OpenSubKey("Software", true)) {
+                _rk.CreateSubKey(Properties.Settings.Default.AppName).Close();
+                using (RegistryKey _app = _rk.OpenSubKey(Properties.Settings.Default.AppName, true))
+                    _app.SetValue(strName, strValue);
+            }
         }
         /* возвращает значение из редактора реестра */
         public static string GetRegValue(string strName) {
-            RegistryKey _rk = Registry.CurrentUser.OpenSubKey("Software", true);
+            using (RegistryKey _software = Registry.CurrentUser.OpenSubKey("Software", true)) {
+                _software.CreateSubKey(Properties.Settings.Default.AppName).Close();
+                using (RegistryKey _rk = _software.OpenSubKey(Properties.Settings.Default.AppName, true)) {
+                    try {
+                        if(_rk.GetValueKind(strName) != RegistryValueKind.String)
+                            return null;
+                    }
+                    catch {
+                        return null;
+                    }
 
-            _rk.CreateSubKey(Properties.Settings.Default.AppName);
-            _rk = _rk.OpenSubKey(Properties.Settings.Default.AppName, true);
-
-            try {
-                if(_rk.GetValueKind(strName) != RegistryValueKind.String)
-                    return null;
+                    return (string)_rk.GetValue(strName);
+                }
             }
-            catch {
-                return null;
-            }
-
-            return (string)_rk.GetValue(strName);
         }
     }
 }

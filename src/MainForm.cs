@@ -148,6 +148,15 @@ namespace Broadcaster
         }
         public void OnSetupUpdate(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
+            // a download that failed is not offered for install
+            if (e.Error != null || e.Cancelled)
+            {
+                Logger.Log.Error("Update download failed", e.Error);
+                MessageBox.Show(_T.Get("Failed to download the file"), _T.Get("Information"), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                File.Delete(PathUpdate);
+                return;
+            }
             UpdateMessage();
         }
         public void UpdateMessage()

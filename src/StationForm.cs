@@ -20,6 +20,8 @@ namespace Broadcaster
         protected string[] ImageStation;
         protected int count = 0;
         protected int downloadCount = 0;
+        // the logo downloads of the list being loaded; a completion of another one is not counted
+        protected List<WebClient> lstDownloads = new List<WebClient>();
 
         protected string PathImageStation = "";
         string path_station = "\\VBroadcaster\\Station\\";
@@ -172,20 +174,21 @@ namespace Broadcaster
                     station.strLogoURL = jsonResult.channels[i].logo_url;
                     string[] nImageStation = station.strLogoURL.Split('/');
 
-                    // The local logo file is named after the last URL segment. A URL ending in
-                    // logo.png is stored as PathImageStation plus "logo.png".
-                    ImageStation[i] = PathImageStation + nImageStation.Last<string>();
+                    // The local logo file is named after the station and the last URL segment. A
+                    // URL ending in logo.png is stored as PathImageStation plus "<id>_logo.png".
+                    ImageStation[i] = PathImageStation + station.strID + "_" + nImageStation.Last<string>();
 
                     if (File.Exists(PathImageStation + "StationList"))
                     {
                         // Logos are compared with the cached list by position, not by station id.
-                        // A missing cached entry or a changed logo_url at the same index is
-                        // downloaded again.
-                        if (listStations == null || i >= ((JArray)listStations.channels).Count || jsonResult.channels[i].logo_url != listStations.channels[i].logo_url)
+                        // A missing cached entry, a changed logo_url at the same index or a logo
+                        // file that is not there is downloaded again.
+                        if (listStations == null || i >= ((JArray)listStations.channels).Count || jsonResult.channels[i].logo_url != listStations.channels[i].logo_url || !File.Exists(ImageStation[i]))
                         {
                             WebClient Client = new WebClient();
+                            lstDownloads.Add(Client);
                             Client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadFile);
-                            Client.DownloadFileAsync(new Uri(station.strLogoURL), ImageStation[i]);
+                            Client.DownloadFileAsync(new Uri(station.strLogoURL), ImageStation[i], ImageStation[i]);
                             // Counts only the logos that need downloading. For example, 5 stations
                             // with 2 changed logos give downloadCount 2, and the cards are built
                             // after the 2nd completion.
@@ -199,8 +202,9 @@ namespace Broadcaster
                         // lstStations.Count, not downloadCount.
                         downloadCount = -1;
                         WebClient Client = new WebClient();
+                        lstDownloads.Add(Client);
                         Client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadFile);
-                        Client.DownloadFileAsync(new Uri(station.strLogoURL), ImageStation[i]);
+                        Client.DownloadFileAsync(new Uri(station.strLogoURL), ImageStation[i], ImageStation[i]);
                     }
                 }
                 else
@@ -255,6 +259,19 @@ namespace Broadcaster
 
         private void DownloadFile(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
+            // A failed download leaves no logo file (the card is built without it), and the next
+            // load asks for it again.
+            if (e.Error != null)
+            {
+                Logger.Log.Error("Error downloading logo " + e.UserState, e.Error);
+                File.Delete((string)e.UserState);
+            }
+            // A download of a list that was rejected since is not counted.
+            if (!lstDownloads.Remove((WebClient)sender))
+            {
+                return;
+            }
             // Each finished download counts here, whether it succeeded or failed.
             count++;
             if (count == lstStations.Count || (downloadCount == count && downloadCount > 0))
@@ -269,7 +286,14 @@ namespace Broadcaster
             {
                 ControlStation a = new ControlStation();
                 a.pbStation.SizeMode = PictureBoxSizeMode.Zoom;
-                a.pbStation.Image = new Bitmap(ImageStation[i]);
+                // A copy of the logo, so the file is not held open and can be downloaded again.
+                if (File.Exists(ImageStation[i]))
+                {
+                    using (Bitmap logo = new Bitmap(ImageStation[i]))
+                    {
+                        a.pbStation.Image = new Bitmap(logo);
+                    }
+                }
 
                 a.labelNameStation.Text = lstStations[i].strTitle;
                 a.labelDiscStation.Text = lstStations[i].strDesc;
@@ -308,6 +332,11 @@ namespace Broadcaster
         public bool OnGetUserChannelsFail(string strResponse)
         {
             lstStations.Clear();
+            // Downloads already started for this list are not counted, and the next load counts
+            // from zero.
+            lstDownloads.Clear();
+            count = 0;
+            downloadCount = 0;
             labelStationsError.Visible = true;
             labelStationsError.Show();
             // Marks the channel as not initialised and schedules another attempt with the current

@@ -18,7 +18,7 @@ namespace Broadcaster
 
         public async void Request(string strFunction, string strParams, Func<string, bool> fnOK = null, Func<string, bool> fnFail = null)
         {
-            var httpClient = new System.Net.Http.HttpClient { MaxResponseContentBufferSize = 100000 };
+            using var httpClient = new System.Net.Http.HttpClient { MaxResponseContentBufferSize = 100000 };
             if (strParams != "")
                 strParams = "?" + strParams;
             byte[] data;
@@ -72,13 +72,13 @@ namespace Broadcaster
         {
             if (strParams != "")
                 strParams += "&";
-            strParams += "login=" + AI.GetLogin() + "&pw=" + AI.GetPassword();
+            strParams += "login=" + Uri.EscapeDataString(AI.GetLogin()) + "&pw=" + Uri.EscapeDataString(AI.GetPassword());
             Request(strFunction, strParams, fnOK, fnFail);
         }
 
         public void GetAuthInfo(string strLogin, string strPass, Func<string, bool> fnOK = null, Func<string, bool> fnFail = null)
         {
-            Request("get_auth_info", "login=" + strLogin + "&pw=" + strPass + "&lang=" + AI.GetLang(), fnOK, fnFail);
+            Request("get_auth_info", "login=" + Uri.EscapeDataString(strLogin) + "&pw=" + Uri.EscapeDataString(strPass) + "&lang=" + AI.GetLang(), fnOK, fnFail);
         }
 
         public void GetUserChannels(Func<string, bool> fnOK = null, Func<string, bool> fnFail = null)
@@ -98,7 +98,7 @@ namespace Broadcaster
 
         public void MediaLogin(string strChannelID, string strSalt, Func<string, bool> fnOK = null, Func<string, bool> fnFail = null)
         {
-            string strParams = "id=" + strChannelID + "&salt=" + strSalt + "&login=" + AI.GetLogin() + "&pw=" + AI.GetPassword();
+            string strParams = "id=" + strChannelID + "&salt=" + strSalt + "&login=" + Uri.EscapeDataString(AI.GetLogin()) + "&pw=" + Uri.EscapeDataString(AI.GetPassword());
             Request("media_login", strParams, fnOK, fnFail);
         }
 

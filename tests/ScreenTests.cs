@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -88,8 +89,7 @@ namespace Broadcaster.Tests
         {
             SaveState("", "");
             // a request to this host would fail and show the login error
-            Properties.Settings.Default["BetaTalnotraHost"] = "127.0.0.1:1";
-            try
+            WithHost("127.0.0.1:1", () =>
             {
                 MainForm form = Open();
                 LogIn(form, strLogin, "");
@@ -100,11 +100,19 @@ namespace Broadcaster.Tests
                 Assert.False(Field<Label>(loginForm, "labelLoginEmpty").Visible);
                 Assert.False(Field<Label>(loginForm, "labelLoginError").Visible);
                 Close(form);
-            }
-            finally
-            {
-                Properties.Settings.Default["BetaTalnotraHost"] = server.strHost;
-            }
+            });
+        }
+
+        [Fact]
+        public void LoginWithPlusSignIsSentAsItIs()
+        {
+            SaveState("", "");
+            MainForm form = Open();
+            LogIn(form, "dj+night", "night&day");
+
+            Assert.True(Pump(() => Field<StationForm>(form, "stationForm").Visible));
+            Assert.Equal("dj+night", AI.GetRegValue("login"));
+            Close(form);
         }
 
         [Fact]
@@ -132,25 +140,46 @@ namespace Broadcaster.Tests
         }
 
         [Fact]
-        public void StationLackingFieldKeepsCacheCountsDownAndAsksAgain()
+        public void StationLackingFieldWritesNoCacheCountsDownAndAsksAgain()
         {
             SaveState("", "");
             MainForm form = Open();
             StationForm stationForm = Field<StationForm>(form, "stationForm");
             string strCache = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\VBroadcaster\\Station\\StationList";
-            File.WriteAllText(strCache, "{\"channels\":[]}");
+            File.Delete(strCache);
             AI.SetLoginAndPassword(strLogin, AI.Hash(strPassword));
+            string strChannel = "\"lang\":\"RUSSIAN\",\"listeners\":1,\"mark\":\"4\",\"online\":false,\"logo_url\":\"http://" + server.strHost + "/logos/";
 
-            stationForm.OnGetUserChannelsOK("{\"result\":\"OK\",\"channels\":[{\"id\":\"101\",\"title\":\"Morning Wave\",\"lang\":\"RUSSIAN\",\"listeners\":1,"
-                + "\"logo_url\":\"http://" + server.strHost + "/logos/morning.png\",\"mark\":\"4\",\"online\":false}]}");
+            // the second channel lacks its description, after both logo downloads have started
+            stationForm.OnGetUserChannelsOK("{\"result\":\"OK\",\"channels\":[{\"id\":\"101\",\"title\":\"Morning Wave\",\"desc\":\"d\"," + strChannel + "morning.png\"},"
+                + "{\"id\":\"102\",\"title\":\"Night Jazz\"," + strChannel + "jazz.png\"}]}");
 
             Assert.Empty(Cards(form));
-            Assert.Equal("{\"channels\":[]}", File.ReadAllText(strCache));
+            Assert.False(File.Exists(strCache));
             Label labelError = Field<Label>(stationForm, "labelStationsError");
             Assert.True(Pump(() => labelError.Text == "The connection is broken", 5));
-            // when the countdown ends the list is asked again, and the server's answer makes the cards
+            // when the countdown ends the list is asked again, and the server's answer makes the
+            // cards: the downloads of the rejected list are not counted for it
             Assert.True(Pump(() => Cards(form).Count == 2));
             Close(form);
+        }
+
+        [Fact]
+        public void LogosThatFailToDownloadLeaveCardsWithoutThem()
+        {
+            // the second server's data folder holds no logo files
+            using (StubServer noLogos = StubServer.WithData("jazz.png", "missing.png"))
+            {
+                WithHost(noLogos.strHost, () =>
+                {
+                    SaveState(strLogin, strPassword);
+                    MainForm form = Open();
+
+                    Assert.True(Pump(() => Cards(form).Count == 2));
+                    Assert.All(Cards(form).Cast<ControlStation>(), c => Assert.Null(c.pbStation.Image));
+                    Close(form);
+                });
+            }
         }
 
         [Fact]
@@ -184,27 +213,55 @@ namespace Broadcaster.Tests
         }
 
         [Fact]
+        public void FailedUpdateDownloadIsNotOffered()
+        {
+            var lstShown = new List<string>();
+            // closes each message box that the download shows, keeping its text
+            var timerBoxes = new System.Windows.Forms.Timer { Interval = 100 };
+            timerBoxes.Tick += (s, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                {
+                    lstShown.Add(Field<string>(box, "msgbox_text"));
+                    box.Close();
+                }
+            };
+            StubServer gone = StubServer.WithData("\"version\": \"2.0.0.0\"", "\"version\": \"3.0.0.0\"");
+            WithHost(gone.strHost, () =>
+            {
+                SaveState("", "");
+                MainForm form = Open();
+                ToolStripMenuItem menuUpdate = Field<ToolStripMenuItem>(form, "toolStripMenuItem");
+                Assert.True(Pump(() => menuUpdate.Available));
+                string strUpdate = Field<string>(form, "PathUpdate");
+                File.Delete(strUpdate);
+                // the server goes away before the user asks for the update
+                gone.Dispose();
+                timerBoxes.Start();
+
+                menuUpdate.PerformClick();
+
+                Assert.True(Pump(() => lstShown.Count > 0, 10));
+                timerBoxes.Stop();
+                Assert.Equal(new[] { "Failed to download the file" }, lstShown);
+                Assert.False(File.Exists(strUpdate));
+                Close(form);
+            });
+        }
+
+        [Fact]
         public void SameVersionKeepsUpdateMenuHidden()
         {
-            string strData = Path.Combine(Path.GetTempPath(), "broadcaster-data-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(strData);
-            string strJson = File.ReadAllText(Path.Combine(StubServer.strRepo, "stubs", "server", "data", "data.json"));
-            File.WriteAllText(Path.Combine(strData, "data.json"), strJson.Replace("\"version\": \"2.0.0.0\"", "\"version\": \"1.0.0.0\""));
-            using (StubServer sameVersion = StubServer.WithData(strData))
+            using (StubServer sameVersion = StubServer.WithData("\"version\": \"2.0.0.0\"", "\"version\": \"1.0.0.0\""))
             {
-                Properties.Settings.Default["BetaTalnotraHost"] = sameVersion.strHost;
-                try
+                WithHost(sameVersion.strHost, () =>
                 {
                     SaveState("", "");
                     MainForm form = Open();
                     Pump(() => false, 3);
                     Assert.False(Field<ToolStripMenuItem>(form, "toolStripMenuItem").Available);
                     Close(form);
-                }
-                finally
-                {
-                    Properties.Settings.Default["BetaTalnotraHost"] = server.strHost;
-                }
+                });
             }
         }
 

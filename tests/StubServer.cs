@@ -26,10 +26,14 @@ namespace Broadcaster.Tests
             Properties.Settings.Default["BetaTalnotraHost"] = strHost;
         }
 
-        /* a second server reading its users, stations and version from another data folder */
-        public static StubServer WithData(string strDataDir)
+        /* a second server reading data.json, with one text replaced, from a folder that holds no logos or streams */
+        public static StubServer WithData(string strFrom, string strTo)
         {
-            return new StubServer(strDataDir);
+            string strData = Path.Combine(Path.GetTempPath(), "broadcaster-data-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(strData);
+            string strJson = File.ReadAllText(Path.Combine(strRepo, "stubs", "server", "data", "data.json"));
+            File.WriteAllText(Path.Combine(strData, "data.json"), strJson.Replace(strFrom, strTo));
+            return new StubServer(strData);
         }
 
         private StubServer(string strDataDir)
@@ -92,6 +96,21 @@ namespace Broadcaster.Tests
                 Thread.Sleep(20);
             }
             return done();
+        }
+
+        /* runs a step with the program's settings pointed at another host */
+        public static void WithHost(string strHost, Action step)
+        {
+            object strOld = Properties.Settings.Default["BetaTalnotraHost"];
+            Properties.Settings.Default["BetaTalnotraHost"] = strHost;
+            try
+            {
+                step();
+            }
+            finally
+            {
+                Properties.Settings.Default["BetaTalnotraHost"] = strOld;
+            }
         }
 
         public static T Field<T>(object target, string strName)
