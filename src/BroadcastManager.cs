@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using FragLabs.Audio.Codecs;
 using System.Timers;
 using System.Windows.Forms;
+using System.Runtime.CompilerServices;
 
 
 namespace Broadcaster
@@ -110,7 +111,9 @@ namespace Broadcaster
 			this.StreamName = nStreamName;
 			bBroadcasting = false;
 			
-			
+			// an encoder left by a connection that failed is not used again
+			if( opusEncoder != null )
+				opusEncoder.Dispose();
 			this.opusEncoder	= OpusEncoder.Create( nSampleRate, nChannels, FragLabs.Audio.Codecs.Opus.Application.Voip );
 			this.opusEncoder.Bitrate = nBitRate;
 			this.nBytesPerSegment	= opusEncoder.FrameByteCount( nSegmentFrames );
@@ -191,7 +194,6 @@ namespace Broadcaster
 				{
 					Logger.Log.Error( "StopConnect: ", e );
 					Console.WriteLine("StopConnect: " + e.Message );
-					return;
 				}
 			}
 
@@ -335,7 +337,7 @@ namespace Broadcaster
 							}
 							catch(Exception ex)
 							{
-								Logger.Log.Error("WaveInDataAvailable: " + ex.InnerException.InnerException.Message);
+								Logger.Log.Error("WaveInDataAvailable: " + ex.GetBaseException().Message);
 								Console.WriteLine(ex.Message);
 								// A send failure starts the countdown only while the form reports
 								// an active broadcast. Otherwise it just re-enables the button.
@@ -361,7 +363,8 @@ namespace Broadcaster
 
 		/// <summary>
 		/// Pages collect while the total stays below Buffer.Length. Otherwise the collected bytes
-		/// go out as one binary message and the page is retried on the emptied buffer.
+		/// go out as one binary message and the page is retried on the emptied buffer; a page that
+		/// does not fit the empty buffer goes out alone.
 		/// </summary>
 		protected void AddBuffer(ArraySegment<byte> page)
 		{
@@ -369,6 +372,10 @@ namespace Broadcaster
 			{
 				Array.Copy( page.Array, 0, Buffer, BufferDataSize, page.Count ); 
 				BufferDataSize += page.Count;
+			}
+			else if( BufferDataSize == 0 )
+			{
+				wsTalnotra.SendBinary(page);
 			}
 			else
 			{
@@ -397,8 +404,8 @@ namespace Broadcaster
 			{ 
 				0x4f, 0x70, 0x75, 0x73, 0x54, 0x61, 0x67, 0x73, 
 				0x07, 0x00, 0x00, 0x00,
-				0x4f, 0x67, 0x67, 0x4f, 0x70, 0x75, 0x73, 0x30, 
-				0x30, 0x30, 0x30
+				0x4f, 0x67, 0x67, 0x4f, 0x70, 0x75, 0x73, 0x00, 
+				0x00, 0x00, 0x00
 			}, false, 0, 1	
 			);
 			oggStream.PacketIn(packet);
@@ -426,9 +433,11 @@ namespace Broadcaster
 		}
 		
 
+		[MethodImpl( MethodImplOptions.Synchronized )]
 		public void StartReconnectTimer( int nTimeout )
 		{
-			// Only one countdown runs at a time. Later calls are ignored, whatever their timeout.
+			// Only one countdown runs at a time, whichever threads ask for it. Later calls are
+			// ignored, whatever their timeout.
 			if( timerReconnect != null )
 			{
 				return;
@@ -603,6 +612,8 @@ namespace Broadcaster
 				Logger.Log.Error( "Microphone access error", e );
 				strTextError = String.Format( _T.Get( "Microphone access error" ) );
 				StartReconnectTimer( nReconnectMinTimeout );
+				// the server is not told of a start without a microphone
+				return;
 			}
 			// JsonConvert.ToString quotes and escapes the stream name. The numeric fields are sent
 			// as strings.
@@ -643,6 +654,8 @@ namespace Broadcaster
 				Logger.Log.Error( "Microphone access error", e );
 				strTextError = String.Format( _T.Get( "Microphone access error" ) );
 				StartReconnectTimer( nReconnectMinTimeout );
+				// the server is not told of a start without a microphone
+				return;
 			}
 			wsTalnotra.SendText( "{\"cmd\":\"start_mic\",\"format\":\"ogg\",\"channels\":\"" + opusEncoder.InputChannels
 				+ "\",\"sample_rate\":\"" + opusEncoder.InputSamplingRate + "\",\"bit_rate\":\"" + opusEncoder.Bitrate
@@ -670,6 +683,9 @@ namespace Broadcaster
 			if (waveIn != null)
 				waveIn.Dispose();
 			waveIn = null;
+			// The pages still collected belong to this stream and go out before it ends.
+			if (BufferDataSize > 0)
+				wsTalnotra.SendBinary(new ArraySegment<byte>(Buffer, 0, BufferDataSize));
 			// The socket stays open. A fresh Ogg stream plus the cleared flag make the next audio
 			// start with new header pages.
 			wsTalnotra.SendText("{\"cmd\":\"stop_mic\"}");

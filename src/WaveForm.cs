@@ -25,8 +25,8 @@ namespace Broadcaster
 
             // initialize wave data
             Rectangle client_rect = ClientRectangle;
-            // The length is fixed at the construction width, 354 after InitializeComponent. Later
-            // loops index by the current client width.
+            // One point per column of the client width, 354 after InitializeComponent; OnResize
+            // keeps the length at the current width, by which the later loops index.
             fWave = new float[client_rect.Width];
             for (int iWave = 0; iWave < client_rect.Width; ++iWave)
                 fWave[iWave] = 0.0f;
@@ -82,20 +82,19 @@ namespace Broadcaster
                 float fNewPointWeight = 0.0f;
                 for (int iRangeSample = 0; iRangeSample < nRangeSamples; ++iRangeSample)
                 {
+                    // The two bytes make one sample, whose magnitude counts: FF,FF is -1 and
+                    // counts as 1.
+                    int iDataBit = 0;
                     for (int i = 0; i < iSampleSize; ++i)
+                        iDataBit += btNewWaveData[iNewPoint * nSampleWidth * iSampleSize + iRangeSample * iSampleSize + i] * (1 << (i * 8));
+                    if (iDataBit > (1 << (iSampleSize * 8) >> 1))
                     {
-                        // Byte i is scaled by 256^i. A high byte of FF gives 65280, which is
-                        // counted as 65536 - 65280 = 256.
-                        int iDataBit = btNewWaveData[iNewPoint * nSampleWidth * iSampleSize + iRangeSample * iSampleSize + i] * (1 << (i * 8));
-                        if (iDataBit > (1 << (iSampleSize * 8) >> 1))
-                        {
-                            // count backward
-                            fNewPointWeight += (1 << (iSampleSize * 8)) - iDataBit;
-                        }
-                        else
-                        {
-                            fNewPointWeight += iDataBit;
-                        }
+                        // count backward
+                        fNewPointWeight += (1 << (iSampleSize * 8)) - iDataBit;
+                    }
+                    else
+                    {
+                        fNewPointWeight += iDataBit;
                     }
                 }
                 fNewPointWeight /= nRangeSamples;
@@ -129,6 +128,13 @@ namespace Broadcaster
             }
 
             waveForeground.Dispose();
+        }
+
+        protected override void OnResize(EventArgs e)
+        {
+            // the wave keeps one point per column of the new width
+            Array.Resize(ref fWave, ClientRectangle.Width);
+            base.OnResize(e);
         }
 
         protected override void OnPaintBackground(PaintEventArgs e)

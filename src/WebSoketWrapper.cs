@@ -87,7 +87,7 @@ namespace Broadcaster
             }
             catch (Exception e)
             {
-                // BroadcastManager logs ex.InnerException.InnerException.Message: the cause
+                // the cause stays the base exception, which BroadcastManager logs
                 throw new IOException("WebSocket send failed", new WebSocketException("WebSocket send failed", e.GetBaseException()));
             }
             finally

@@ -153,6 +153,8 @@ namespace Broadcaster.Tests
             var streams = ReadStreams(strRecording, nStart);
             Assert.Equal(2, streams.Count);
             Assert.Equal("OpusTags", System.Text.Encoding.ASCII.GetString(streams[0][1], 0, 8));
+            // after the vendor string, no user comments
+            Assert.Equal(0, BitConverter.ToInt32(streams[0][1], 19));
             // the device stand-in's 440 Hz tone comes back out of the Opus packets
             IOpusDecoder decoder = OpusCodecFactory.CreateDecoder(48000, 2);
             short[] pcm = new short[960 * 2];
@@ -192,10 +194,10 @@ namespace Broadcaster.Tests
             Close(form);
         }
 
-        private BroadcastManager Connect(string strStation)
+        private BroadcastManager Connect(string strStation, int nBitRate = 96000)
         {
             var manager = new BroadcastManager(null);
-            var connect = manager.ConnectStation(strStation, "ws://" + server.strHost + "/live/" + strStation, 96000, 2, 0, 0, "");
+            var connect = manager.ConnectStation(strStation, "ws://" + server.strHost + "/live/" + strStation, nBitRate, 2, 0, 0, "");
             Assert.True(Pump(() => connect.IsCompleted));
             Assert.Equal("", connect.Result);
             return manager;
@@ -216,6 +218,24 @@ namespace Broadcaster.Tests
             Assert.NotEqual("", manager.strTextError);
         }
 
+        [Fact]
+        public void PagesLargerThanSendBufferGoOutAlone()
+        {
+            SaveState("", "");
+            AI.SetLoginAndPassword(strLogin, AI.Hash(strPassword));
+            // the send buffer is sized at the connection's 6 kbit/s, the broadcast runs at 96
+            BroadcastManager manager = Connect("101", 6000);
+            Assert.True(Pump(() => Field<bool>(manager, "bLoggedIn")));
+            string strRecording = Path.Combine(server.strRecordings, "101.ogg");
+            long nStart = Length(strRecording);
+
+            manager.StartBroadcast(0, 96000);
+
+            Assert.True(Pump(() => Length(strRecording) > nStart + 10000));
+            manager.DisconnectStation(true);
+            Assert.Single(ReadStreams(strRecording, nStart));
+        }
+
         private class ProbeWave : WaveForm
         {
             public float Last => fWave[fWave.Length - 1];
@@ -226,7 +246,8 @@ namespace Broadcaster.Tests
         {
             AI.SetLoginAndPassword(strLogin, AI.Hash(strPassword));
             BroadcastManager manager = Connect("201");
-            var wave = new ProbeWave();
+            // wider than the control is made
+            var wave = new ProbeWave { Width = 500 };
             manager.SetWaveForm(wave);
             manager.fVolumeMult = 2.0f;
             byte[] pcm = new byte[3840];
