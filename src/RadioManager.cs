@@ -72,9 +72,10 @@ namespace Broadcaster
             {Console.WriteLine("START");
                 wsTalnotra.SendText("{\"cmd\":\"add_player\",\"type\":\"link\"}");
 
-            }catch
+            }catch(Exception e)
             {
-
+                Log.Error("Add player ", e);
+                return e.Message;
             }
           
             return "";
@@ -148,10 +149,12 @@ namespace Broadcaster
         private void LoadBuff()
         {
             // Blocks the calling thread, polling every 100 ms, until the player thread has started
-            // playback.
-            while (waveOut.PlaybackState != PlaybackState.Playing)
+            // playback or has ended without it (a stop, or a stream that failed).
+            Thread player = playingThread;
+            while (waveOut.PlaybackState != PlaybackState.Playing && player.IsAlive)
                 Thread.Sleep(100);
-            OffLoadProcess?.Invoke(this, new EventArgs());
+            if (waveOut.PlaybackState == PlaybackState.Playing)
+                OffLoadProcess?.Invoke(this, new EventArgs());
         }
 
         private void PlayMp3FromUrl()
@@ -167,8 +170,12 @@ namespace Broadcaster
             int offset = 0;
           
 
-            ms = new MemoryStream();
-            this.readThread = new Thread((o) =>
+            // Both threads keep this station's buffer: a stop or the next station only replaces the
+            // field, and a thread whose buffer is no longer in it ends.
+            Stream msBuffer = ms = new MemoryStream();
+            Thread reader = this.readThread = new Thread((o) =>
+            {
+            try
             {
             using (var stream = WebRequest.Create(urlRadio).GetResponse().GetResponseStream())
                 {
@@ -177,23 +184,36 @@ namespace Broadcaster
                     int read;
                     while ((read = stream.Read(buffer, offset, buffer.Length)) > 0 && Start == true)
                     {
-                        long pos = ms.Position;
+                        // The decoder reads through Stream.Synchronized, which locks this same
+                        // stream, so it never sees the position moved by the write.
+                        lock (msBuffer)
+                        {
+                        if (ms != msBuffer)
+                            break;
+                        long pos = msBuffer.Position;
 
 
 
                         // Writes go to the end while the shared position stays where the decoder
                         // reads, so the player keeps reading from the same stream that is still
                         // being filled.
-                        ms.Position = ms.Length;
-                              ms.Write(buffer, 0, read);
+                        msBuffer.Position = msBuffer.Length;
+                              msBuffer.Write(buffer, 0, read);
                               // Restores the read position so the decoder does not jump past data
                               // it has not played yet.
-                              ms.Position = pos;
-                        
+                              msBuffer.Position = pos;
+                        }
                        
                         
                     }
                 }
+            }
+            catch (Exception e)
+            {
+                // A stream that can't be reached or breaks ends the reader; the player then takes
+                // it for a drop.
+                Logger.Log.Error("Radio stream " + urlRadio, e);
+            }
             });
             readThread.IsBackground = true;
             readThread.Start();
@@ -204,27 +224,40 @@ namespace Broadcaster
                 {
 
                     Int64 k = 0;
-                    // Waits until at least 32768 bytes are buffered, checking once a second; a
-                    // null stream means playback was stopped while waiting.
-                    while (k < bufferTargetSize)
+                    // Waits until at least 32768 bytes are buffered, checking once a second, or
+                    // until the reader has ended with less; a buffer no longer in the field means
+                    // playback was stopped while waiting.
+                    while (k < bufferTargetSize && reader.IsAlive)
                     {
-                        if (ms == null)
+                        if (ms != msBuffer)
                             return;
-                        k = ms.Length;
+                        k = msBuffer.Length;
                         Thread.Sleep(1000);
                     }
                     
-                    if (ms != null)
+                    // Under the lock that StopMp3FromUrl stops in, so playback never starts after
+                    // a stop.
+                    lock (waveOut)
+                    if (ms == msBuffer)
                     {
+                        try
+                        {
                         // Rewinds so the MP3 reader parses from the first buffered frame.
-                        ms.Position = 0;
-                        blockAlignedStream = new BlockAlignReductionStream(WaveFormatConversionStream.CreatePcmStream(new Mp3FileReader(ms)));
+                        lock (msBuffer)
+                            msBuffer.Position = 0;
+                        blockAlignedStream = new BlockAlignReductionStream(WaveFormatConversionStream.CreatePcmStream(new Mp3FileReader(Stream.Synchronized(msBuffer))));
                         if (waveOut.PlaybackState != PlaybackState.Playing)
                         {
                             waveOut.Init(blockAlignedStream);
                             waveOut.Play();
                             Console.WriteLine("PlaybackState "+ waveOut.PlaybackState.ToString());
                             Logger.Log.Info("Start listen");
+                        }
+                        }
+                        catch (Exception e)
+                        {
+                            // No MP3 frame in what the stream brought: taken for a drop below.
+                            Logger.Log.Error("Radio stream", e);
                         }
                     }
 
@@ -281,15 +314,23 @@ namespace Broadcaster
             Logger.Log.Info("Stop listen radio");
             // Cleared before stopping the output so the playing thread does not treat this stop as
             // a drop and schedule a replay; it is waited for, so the next station's Start is never
-            // seen by it.
+            // seen by it. The buffer is disposed under its lock once the field no longer holds it,
+            // so the reader, which checks the field under that lock, never writes to it disposed.
+            Stream msStopped = ms;
+            lock (waveOut)
+            {
             Start = false;
           
             waveOut.Stop();
             
-            if (ms != null)
-            ms.Dispose();
             ms = null;
+            }
             playingThread?.Join();
+            if (msStopped != null)
+                lock (msStopped)
+                    msStopped.Dispose();
+            // the decoder and the streams it feeds
+            blockAlignedStream?.Dispose();
           
             wsTalnotra.Dispose();
             wsTalnotra = null;

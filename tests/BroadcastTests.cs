@@ -340,6 +340,31 @@ namespace Broadcaster.Tests
         }
 
         [Fact]
+        public void RadioStreamThatFailsShowsTrackAndIsTakenForADrop()
+        {
+            // the second server's data folder holds no MP3 files: each stream fails
+            using (StubServer noStreams = StubServer.WithData("morning.mp3", "missing.mp3"))
+            {
+                WithHost(noStreams.strHost, () =>
+                {
+                    List<RadioStation> tiles = OpenRadio(out MainForm form, out string strSpeaker);
+                    long nLogMark = Length(Logger.Log.strLogFile);
+
+                    Call(tiles.First(t => t.idRadio.Text == "101"), "ImageRadio_Click", null, EventArgs.Empty);
+
+                    // the description that follows the start message is still taken
+                    ListRadio listRadio = Field<ListRadio>(form, "listRadio");
+                    Assert.True(Pump(() => Field<Label>(listRadio, "labelTrack").Text == "Sunrise Theme"));
+                    string strLog = Encoding.UTF8.GetString(File.ReadAllBytes(Logger.Log.strLogFile).Skip((int)nLogMark).ToArray());
+                    Assert.Contains("ERROR Radio stream", strLog);
+                    Assert.Contains("ERROR Disconnect", strLog);
+                    Assert.False(File.Exists(strSpeaker));
+                    Close(form);
+                });
+            }
+        }
+
+        [Fact]
         public void OfflineRadioSaysSoPlaysNothingAndBackwardShowsLogin()
         {
             List<RadioStation> tiles = OpenRadio(out MainForm form, out string strSpeaker);

@@ -72,8 +72,32 @@ app.MapGet("/mapp-listener/get_channels", (HttpRequest req, int position, int co
 
 app.MapGet("/logos/{file}", (string file) => Results.File(Path.Combine(strDataDir, Path.GetFileName(file)), "image/png"));
 
-app.MapGet("/stream/{file}", (string file) =>
-    Find(Path.GetFileNameWithoutExtension(file)) is Station s ? Results.File(Path.Combine(strDataDir, s.mp3), "audio/mpeg") : Results.NotFound());
+// a live station: its file's first 32768 bytes at once (a live server's burst), then the file over and
+// over at its bit rate (64 kbit/s, server.csproj) until the listener goes away
+app.MapGet("/stream/{file}", async (HttpContext ctx, string file) =>
+{
+    if (Find(Path.GetFileNameWithoutExtension(file)) is not Station s)
+    {
+        ctx.Response.StatusCode = 404;
+        return;
+    }
+    byte[] mp3 = File.ReadAllBytes(Path.Combine(strDataDir, s.mp3));
+    ctx.Response.ContentType = "audio/mpeg";
+    try
+    {
+        await ctx.Response.Body.WriteAsync(mp3.AsMemory(0, 32768), ctx.RequestAborted);
+        for (int nPos = 32768, nCount; ; nPos = (nPos + nCount) % mp3.Length)
+        {
+            nCount = Math.Min(2000, mp3.Length - nPos);
+            await Task.Delay(250, ctx.RequestAborted);
+            await ctx.Response.Body.WriteAsync(mp3.AsMemory(nPos, nCount), ctx.RequestAborted);
+        }
+    }
+    catch (Exception e) when (e is OperationCanceledException || e is IOException)
+    {
+        // the listener went away
+    }
+});
 
 app.MapGet("/update/Update.exe", () => Results.File(Path.Combine(AppContext.BaseDirectory, "update", "Update.exe"), "application/octet-stream"));
 
