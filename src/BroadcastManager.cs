@@ -615,14 +615,16 @@ namespace Broadcaster
 				// the server is not told of a start without a microphone
 				return;
 			}
+			// Printed before the send: a refusal that comes back at once disconnects, which releases
+			// the encoder, on the socket's thread.
+			Console.WriteLine( "{\"cmd\":\"start_mic\",\"format\":\"ogg\",\"channels\":\"" + opusEncoder.InputChannels
+				+ "\",\"sample_rate\":\"" + opusEncoder.InputSamplingRate + "\",\"bit_rate\":\"" + opusEncoder.Bitrate
+				+ "\",\"stream_name\":\"" + StreamName + "\"}" );
 			// JsonConvert.ToString quotes and escapes the stream name. The numeric fields are sent
 			// as strings.
 			wsTalnotra.SendText( "{\"cmd\":\"start_mic\",\"format\":\"ogg\",\"channels\":\"" + opusEncoder.InputChannels
 				+ "\",\"sample_rate\":\"" + opusEncoder.InputSamplingRate + "\",\"bit_rate\":\"" + opusEncoder.Bitrate
 				+ "\",\"stream_name\":" + JsonConvert.ToString( StreamName ?? "" ) + "}" );
-			Console.WriteLine( "{\"cmd\":\"start_mic\",\"format\":\"ogg\",\"channels\":\"" + opusEncoder.InputChannels
-				+ "\",\"sample_rate\":\"" + opusEncoder.InputSamplingRate + "\",\"bit_rate\":\"" + opusEncoder.Bitrate
-				+ "\",\"stream_name\":\"" + StreamName + "\"}" );
 			Logger.Log.Info("Login Successful");
 		}
 
@@ -657,12 +659,13 @@ namespace Broadcaster
 				// the server is not told of a start without a microphone
 				return;
 			}
-			wsTalnotra.SendText( "{\"cmd\":\"start_mic\",\"format\":\"ogg\",\"channels\":\"" + opusEncoder.InputChannels
-				+ "\",\"sample_rate\":\"" + opusEncoder.InputSamplingRate + "\",\"bit_rate\":\"" + opusEncoder.Bitrate
-				+ "\",\"stream_name\":" + JsonConvert.ToString( StreamName ?? "" ) + "}" );
+			// Printed before the send, as in the overload above.
 			Console.WriteLine( "{\"cmd\":\"start_mic\",\"format\":\"ogg\",\"channels\":\"" + opusEncoder.InputChannels
 				+ "\",\"sample_rate\":\"" + opusEncoder.InputSamplingRate + "\",\"bit_rate\":\"" + opusEncoder.Bitrate
 				+ "\",\"stream_name\":\"" + StreamName + "\"}" );
+			wsTalnotra.SendText( "{\"cmd\":\"start_mic\",\"format\":\"ogg\",\"channels\":\"" + opusEncoder.InputChannels
+				+ "\",\"sample_rate\":\"" + opusEncoder.InputSamplingRate + "\",\"bit_rate\":\"" + opusEncoder.Bitrate
+				+ "\",\"stream_name\":" + JsonConvert.ToString( StreamName ?? "" ) + "}" );
 			Logger.Log.Info("Login Successful");
 		}
 
