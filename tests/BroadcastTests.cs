@@ -34,6 +34,12 @@ namespace Broadcaster.Tests
             return File.Exists(strPath) ? new FileInfo(strPath).Length : 0;
         }
 
+        /* what the program has logged since the log file had nMark bytes */
+        private static string LogSince(long nMark)
+        {
+            return Encoding.UTF8.GetString(File.ReadAllBytes(Logger.Log.strLogFile).Skip((int)nMark).ToArray());
+        }
+
         /* Ogg CRC-32, bit by bit (RFC 3533) */
         private static uint Crc(IEnumerable<byte> data)
         {
@@ -332,7 +338,7 @@ namespace Broadcaster.Tests
             Assert.False(playing.IsAlive);
             Assert.True(Pump(() => Field<Label>(listRadio, "labelTrack").Text == "Blue Hour"));
             Pump(() => false, 5);
-            string strLog = Encoding.UTF8.GetString(File.ReadAllBytes(Logger.Log.strLogFile).Skip((int)nLogMark).ToArray());
+            string strLog = LogSince(nLogMark);
             Assert.Single(Regex.Matches(strLog, "Stop listen radio"));
             Assert.Contains("Start listen", strLog);
             Assert.DoesNotContain("Disconnect", strLog);
@@ -355,7 +361,7 @@ namespace Broadcaster.Tests
                     // the description that follows the start message is still taken
                     ListRadio listRadio = Field<ListRadio>(form, "listRadio");
                     Assert.True(Pump(() => Field<Label>(listRadio, "labelTrack").Text == "Sunrise Theme"));
-                    string strLog = Encoding.UTF8.GetString(File.ReadAllBytes(Logger.Log.strLogFile).Skip((int)nLogMark).ToArray());
+                    string strLog = LogSince(nLogMark);
                     Assert.Contains("ERROR Radio stream", strLog);
                     Assert.Contains("ERROR Disconnect", strLog);
                     Assert.False(File.Exists(strSpeaker));
