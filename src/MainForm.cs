@@ -48,8 +48,8 @@ namespace Broadcaster
         {
             if (File.Exists(PathUpdate))
             {
-                string PV_UP = FileVersionInfo.GetVersionInfo(PathUpdate).ProductVersion.Replace(" ", String.Empty);
-                if (this.ProductVersion == PV_UP)
+                string updateVersion = FileVersionInfo.GetVersionInfo(PathUpdate).ProductVersion.Replace(" ", String.Empty);
+                if (this.ProductVersion == updateVersion)
                 {
                     // обновились до новой версии и запустились, удаляем файл обновления через некоторое время
                     Task.Run(async () =>
@@ -68,13 +68,13 @@ namespace Broadcaster
                 else
                 {
                     // запустим проверку на предмет необходимости обновления
-                    vcTalnotra.CheckAppVersoin(this.ProductVersion, OnGetVersionOK, OnGetVersionFail);
+                    vcTalnotra.CheckAppVersion(this.ProductVersion, OnGetVersionOK, OnGetVersionFail);
                 };
             }
             else
             {
                 // запустим проверку на предмет необходимости обновления
-                vcTalnotra.CheckAppVersoin(this.ProductVersion, OnGetVersionOK, OnGetVersionFail);
+                vcTalnotra.CheckAppVersion(this.ProductVersion, OnGetVersionOK, OnGetVersionFail);
             };
             StartUpdateProgramTimer();
         }
@@ -100,8 +100,8 @@ namespace Broadcaster
                 Version = response.version;
                 if (File.Exists(PathUpdate))
                 {
-                    string PV_UP = FileVersionInfo.GetVersionInfo(PathUpdate).ProductVersion.Replace(" ", String.Empty);
-                    if (PV_UP == Version)
+                    string updateVersion = FileVersionInfo.GetVersionInfo(PathUpdate).ProductVersion.Replace(" ", String.Empty);
+                    if (updateVersion == Version)
                     {
                         UpdateMessage();
                         return true;
@@ -109,20 +109,20 @@ namespace Broadcaster
                     else
                     {
                         File.Delete(PathUpdate);
-                        toolStripMenuItem.Visible = true;
+                        toolStripMenuUpdate.Visible = true;
                         // видимость меню "обновление программы"
                         Notification(60, _T.Get("An update is available"), _T.Get("A new version is available : ") + this.Version, "information"); // новая версия доступна
                         return true;
                     }
                 };
-                toolStripMenuItem.Visible = true;
+                toolStripMenuUpdate.Visible = true;
                 Notification(60, _T.Get("An update is available"), _T.Get("A new version is available : ") + this.Version, "information"); // новая версия доступна
                 // видимость меню "обновление программы"
                 return true;
             }
             else
             {
-                toolStripMenuItem.Visible = false; ;
+                toolStripMenuUpdate.Visible = false;
                 // видимость меню "обновление программы"
             };
             return true;
@@ -132,7 +132,7 @@ namespace Broadcaster
         {
             if (this.Version != "")
             {
-                toolStripMenuItem.Visible = false; // делаем невидимым меню "обновление программы"
+                toolStripMenuUpdate.Visible = false; // делаем невидимым меню "обновление программы"
                 WebClient myWebClient = new WebClient();
                 try
                 {
@@ -166,17 +166,16 @@ namespace Broadcaster
             {
                 UpdateOK = true;
                 var result = MessageBox.Show(_T.Get("An update is available, install"), _T.Get("Information"), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                if (result.ToString() == "Yes")
+                if (result == DialogResult.Yes)
                 {
-                    toolStripMenuItem.Visible = false; // делаем невидимым меню "обновление программы"
+                    toolStripMenuUpdate.Visible = false; // делаем невидимым меню "обновление программы"
                                                        // запустить обновление и закрыть всё
                     Process.Start(PathUpdate);
-                    string myCh = "no";
-                    CloseProgramm(myCh);
+                    CloseProgramm("no");
                 }
                 else
                 {
-                    toolStripMenuItem.Visible = true; // делаем видимым меню "обновление программы"
+                    toolStripMenuUpdate.Visible = true; // делаем видимым меню "обновление программы"
                     StartUpdateProgramTimer();
                     UpdateOK = false;
                 }
@@ -203,7 +202,7 @@ namespace Broadcaster
             };
         }
 
-        private void toolStripMenuItem_Click(object sender, EventArgs e)
+        private void toolStripMenuUpdate_Click(object sender, EventArgs e)
         {
             if (File.Exists(PathUpdate))
             {
@@ -271,9 +270,9 @@ namespace Broadcaster
                 menuMain.Items[i].Text = _T.Get(menuMain.Items[i].Text);
             toolStripMenuAkkaunt.Text = _T.Get(toolStripMenuAkkaunt.Text);
             toolStripMenuStation.Text = _T.Get(toolStripMenuStation.Text);
-            toolStripMenuItem.Text = _T.Get(toolStripMenuItem.Text);
-            toolStripMenuItem5.Text = _T.Get(toolStripMenuItem5.Text);
-            toolStripMenuItem6.Text = _T.Get(toolStripMenuItem6.Text);
+            toolStripMenuUpdate.Text = _T.Get(toolStripMenuUpdate.Text);
+            toolStripMenuLog.Text = _T.Get(toolStripMenuLog.Text);
+            toolStripMenuClose.Text = _T.Get(toolStripMenuClose.Text);
             ToolStripMenuItemPlayRadio.Text = _T.Get(ToolStripMenuItemPlayRadio.Text);
         }
         protected void HideAll()
@@ -366,7 +365,7 @@ namespace Broadcaster
             if (myCh == "yes")
             {
                 DialogResult result = MessageBox.Show(_T.Get("Close Program?"), _T.Get("Information"), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                if (result.ToString() == "Yes")
+                if (result == DialogResult.Yes)
                 {
                     notifyIcon1.Visible = false;
                     BroadcastManager bcStation = bcForm.GetBroadcastManager();
@@ -421,7 +420,7 @@ namespace Broadcaster
             ctrl.Size = new Size(ClientSize.Width, ClientSize.Height);
         }
 
-        private void MainForm_ResizeEnd_1(object sender, EventArgs e)
+        private void MainForm_ResizeEnd(object sender, EventArgs e)
         {
             Change_Of_Size_Count = 0;
             double coeff = this.Size.Width != WidthForms ?
@@ -473,7 +472,7 @@ namespace Broadcaster
                 Activate();
             }
         }
-        private void toolStripMenuItem4_Click(object sender, EventArgs e)
+        private void toolStripMenuStation_Click(object sender, EventArgs e)
         {
             bcForm.btnStart.Text = _T.Get("Start");
             AI.SetRegValue("BroadcastStarted", "false");
@@ -482,7 +481,7 @@ namespace Broadcaster
             this.ClearLoginForm();
             ShowStationForm();
         }
-        private void toolStripMenuItem5_Click(object sender, EventArgs e)
+        private void toolStripMenuLog_Click(object sender, EventArgs e)
         {
             if (LogForm == null || LogForm.IsDisposed)
             {
@@ -498,7 +497,7 @@ namespace Broadcaster
         LogInfo LogForm;
         About AboutForm;
 
-        private void toolStripMenuItem6_Click(object sender, EventArgs e)
+        private void toolStripMenuClose_Click(object sender, EventArgs e)
         {
             CloseProgramm();
         }
@@ -520,7 +519,7 @@ namespace Broadcaster
             ShowLoginForm();
         }
 
-        private void toolStripMenuItem2_Click(object sender, EventArgs e)
+        private void toolStripMenuAbout_Click(object sender, EventArgs e)
         {
             try
             {
@@ -575,13 +574,13 @@ namespace Broadcaster
         private RadioStation radioControl;
         private System.Windows.Forms.NotifyIcon notifyIcon1;
         private System.Windows.Forms.MenuStrip menuMain;
-        private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem1;
+        private System.Windows.Forms.ToolStripMenuItem toolStripMenuBroadcaster;
         private System.Windows.Forms.ToolStripMenuItem toolStripMenuAkkaunt;
         private System.Windows.Forms.ToolStripMenuItem toolStripMenuStation;
-        private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem5;
-        private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem6;
-        private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem2;
-        private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem toolStripMenuLog;
+        private System.Windows.Forms.ToolStripMenuItem toolStripMenuClose;
+        private System.Windows.Forms.ToolStripMenuItem toolStripMenuAbout;
+        private System.Windows.Forms.ToolStripMenuItem toolStripMenuUpdate;
         private System.Windows.Forms.ToolStripMenuItem ToolStripMenuItemPlayRadio;
         private System.Windows.Forms.ToolStripMenuItem ExitToolStripMenuItem;
 
@@ -601,13 +600,13 @@ namespace Broadcaster
             this.notifyIcon1 = new System.Windows.Forms.NotifyIcon(this.components);
             this.menuMain = new System.Windows.Forms.MenuStrip();
             this.ExitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.toolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripMenuBroadcaster = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripMenuAkkaunt = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripMenuStation = new System.Windows.Forms.ToolStripMenuItem();
-            this.toolStripMenuItem5 = new System.Windows.Forms.ToolStripMenuItem();
-            this.toolStripMenuItem6 = new System.Windows.Forms.ToolStripMenuItem();
-            this.toolStripMenuItem2 = new System.Windows.Forms.ToolStripMenuItem();
-            this.toolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripMenuLog = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripMenuClose = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripMenuAbout = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripMenuUpdate = new System.Windows.Forms.ToolStripMenuItem();
             this.ToolStripMenuItemPlayRadio = new System.Windows.Forms.ToolStripMenuItem();
             this.loggingIn = new LoggingIn();
             this.loginForm = new LoginForm();
@@ -631,9 +630,9 @@ namespace Broadcaster
             // 
             this.menuMain.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.ExitToolStripMenuItem,
-            this.toolStripMenuItem1,
-            this.toolStripMenuItem2,
-            this.toolStripMenuItem,
+            this.toolStripMenuBroadcaster,
+            this.toolStripMenuAbout,
+            this.toolStripMenuUpdate,
             this.ToolStripMenuItemPlayRadio});
             this.menuMain.Location = new System.Drawing.Point(0, 0);
             this.menuMain.Name = "menuMain";
@@ -650,16 +649,16 @@ namespace Broadcaster
             this.ExitToolStripMenuItem.Visible = false;
             this.ExitToolStripMenuItem.Click += new System.EventHandler(this.ExitToolStripMenuItem_Click);
             // 
-            // toolStripMenuItem1
+            // toolStripMenuBroadcaster
             // 
-            this.toolStripMenuItem1.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.toolStripMenuBroadcaster.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.toolStripMenuAkkaunt,
             this.toolStripMenuStation,
-            this.toolStripMenuItem5,
-            this.toolStripMenuItem6});
-            this.toolStripMenuItem1.Name = "toolStripMenuItem1";
-            this.toolStripMenuItem1.Size = new System.Drawing.Size(81, 20);
-            this.toolStripMenuItem1.Text = "Broadcaster";
+            this.toolStripMenuLog,
+            this.toolStripMenuClose});
+            this.toolStripMenuBroadcaster.Name = "toolStripMenuBroadcaster";
+            this.toolStripMenuBroadcaster.Size = new System.Drawing.Size(81, 20);
+            this.toolStripMenuBroadcaster.Text = "Broadcaster";
             // 
             // toolStripMenuAkkaunt
             // 
@@ -673,36 +672,36 @@ namespace Broadcaster
             this.toolStripMenuStation.Name = "toolStripMenuStation";
             this.toolStripMenuStation.Size = new System.Drawing.Size(160, 22);
             this.toolStripMenuStation.Text = "Replase station";
-            this.toolStripMenuStation.Click += new System.EventHandler(this.toolStripMenuItem4_Click);
+            this.toolStripMenuStation.Click += new System.EventHandler(this.toolStripMenuStation_Click);
             // 
-            // toolStripMenuItem5
+            // toolStripMenuLog
             // 
-            this.toolStripMenuItem5.Name = "toolStripMenuItem5";
-            this.toolStripMenuItem5.Size = new System.Drawing.Size(160, 22);
-            this.toolStripMenuItem5.Text = "Open Log";
-            this.toolStripMenuItem5.Click += new System.EventHandler(this.toolStripMenuItem5_Click);
+            this.toolStripMenuLog.Name = "toolStripMenuLog";
+            this.toolStripMenuLog.Size = new System.Drawing.Size(160, 22);
+            this.toolStripMenuLog.Text = "Open Log";
+            this.toolStripMenuLog.Click += new System.EventHandler(this.toolStripMenuLog_Click);
             // 
-            // toolStripMenuItem6
+            // toolStripMenuClose
             // 
-            this.toolStripMenuItem6.Name = "toolStripMenuItem6";
-            this.toolStripMenuItem6.Size = new System.Drawing.Size(160, 22);
-            this.toolStripMenuItem6.Text = "Close program";
-            this.toolStripMenuItem6.Click += new System.EventHandler(this.toolStripMenuItem6_Click);
+            this.toolStripMenuClose.Name = "toolStripMenuClose";
+            this.toolStripMenuClose.Size = new System.Drawing.Size(160, 22);
+            this.toolStripMenuClose.Text = "Close program";
+            this.toolStripMenuClose.Click += new System.EventHandler(this.toolStripMenuClose_Click);
             // 
-            // toolStripMenuItem2
+            // toolStripMenuAbout
             // 
-            this.toolStripMenuItem2.Name = "toolStripMenuItem2";
-            this.toolStripMenuItem2.Size = new System.Drawing.Size(121, 20);
-            this.toolStripMenuItem2.Text = "About the program";
-            this.toolStripMenuItem2.Click += new System.EventHandler(this.toolStripMenuItem2_Click);
+            this.toolStripMenuAbout.Name = "toolStripMenuAbout";
+            this.toolStripMenuAbout.Size = new System.Drawing.Size(121, 20);
+            this.toolStripMenuAbout.Text = "About the program";
+            this.toolStripMenuAbout.Click += new System.EventHandler(this.toolStripMenuAbout_Click);
             // 
-            // toolStripMenuItem
+            // toolStripMenuUpdate
             // 
-            this.toolStripMenuItem.Name = "toolStripMenuItem";
-            this.toolStripMenuItem.Size = new System.Drawing.Size(126, 20);
-            this.toolStripMenuItem.Text = "Update the program";
-            this.toolStripMenuItem.Visible = false;
-            this.toolStripMenuItem.Click += new System.EventHandler(this.toolStripMenuItem_Click);
+            this.toolStripMenuUpdate.Name = "toolStripMenuUpdate";
+            this.toolStripMenuUpdate.Size = new System.Drawing.Size(126, 20);
+            this.toolStripMenuUpdate.Text = "Update the program";
+            this.toolStripMenuUpdate.Visible = false;
+            this.toolStripMenuUpdate.Click += new System.EventHandler(this.toolStripMenuUpdate_Click);
             // 
             // ToolStripMenuItemPlayRadio
             // 
@@ -794,7 +793,7 @@ namespace Broadcaster
             this.Text = "Broadcaster";
             this.MaximumSizeChanged += new System.EventHandler(this.MainForm_MaximumSizeChanged);
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainForm_FormClosing);
-            this.ResizeEnd += new System.EventHandler(this.MainForm_ResizeEnd_1);
+            this.ResizeEnd += new System.EventHandler(this.MainForm_ResizeEnd);
             this.menuMain.ResumeLayout(false);
             this.menuMain.PerformLayout();
             this.ResumeLayout(false);

@@ -31,40 +31,40 @@ namespace Broadcaster
                 fnFail?.Invoke(e.Message);
                 return;
             }
-            var opt = Encoding.UTF8.GetString(data);
+            var strResponse = Encoding.UTF8.GetString(data);
 
             
-            dynamic o = null;
+            dynamic response = null;
             try
             {
-                o = JsonConvert.DeserializeObject(opt);
+                response = JsonConvert.DeserializeObject(strResponse);
             }
             catch (Exception)
             {
-                if (o != null && o.result != null)
+                if (response != null && response.result != null)
                 {
-                    fnFail.Invoke(o.result);
+                    fnFail.Invoke(response.result);
                     return;
                 }
                 var strError = AI.GetLang() == "RUSSIAN" ? "Неверный ответ сервера" : "Wrong answer from server";
-                fnFail?.Invoke(strError + " " + opt);
+                fnFail?.Invoke(strError + " " + strResponse);
                 return;
             }
 
-            if (o == null || o.result == null)
+            if (response == null || response.result == null)
             {
                 var strError = AI.GetLang() == "RUSSIAN" ? "Неверный ответ сервера" : "Wrong answer from server";
-                fnFail?.Invoke(strError + " " + opt);
+                fnFail?.Invoke(strError + " " + strResponse);
                 return;
             }
 
-            if (o.result == "OK")
+            if (response.result == "OK")
             {
-                fnOK?.Invoke(opt);
+                fnOK?.Invoke(strResponse);
             }
             else
             {
-                fnFail?.Invoke((string)o.result);
+                fnFail?.Invoke((string)response.result);
             }
         }
 
@@ -102,7 +102,7 @@ namespace Broadcaster
             Request("media_login", strParams, fnOK, fnFail);
         }
 
-        public void CheckAppVersoin(string strVersion, Func<string, bool> fnOK = null, Func<string, bool> fnFail = null)
+        public void CheckAppVersion(string strVersion, Func<string, bool> fnOK = null, Func<string, bool> fnFail = null)
         {
             string strParams = "app_type=win_broadcaster&version=" + strVersion;
             Request("check_app_version", strParams, fnOK, fnFail);

@@ -32,8 +32,8 @@ namespace Broadcaster.Tests
                 MainForm form = Open();
                 Assert.True(Field<LoginForm>(form, "loginForm").Visible);
                 Assert.False(Field<StationForm>(form, "stationForm").Visible);
-                Assert.Equal("Транслятор", Field<ToolStripMenuItem>(form, "toolStripMenuItem1").Text);
-                Assert.Equal("Закрыть программу", Field<ToolStripMenuItem>(form, "toolStripMenuItem6").Text);
+                Assert.Equal("Транслятор", Field<ToolStripMenuItem>(form, "toolStripMenuBroadcaster").Text);
+                Assert.Equal("Закрыть программу", Field<ToolStripMenuItem>(form, "toolStripMenuClose").Text);
                 Close(form);
             }
             finally
@@ -206,7 +206,7 @@ namespace Broadcaster.Tests
         {
             SaveState("", "");
             MainForm form = Open();
-            ToolStripMenuItem menuUpdate = Field<ToolStripMenuItem>(form, "toolStripMenuItem");
+            ToolStripMenuItem menuUpdate = Field<ToolStripMenuItem>(form, "toolStripMenuUpdate");
 
             Assert.True(Pump(() => menuUpdate.Available));
             Close(form);
@@ -231,7 +231,7 @@ namespace Broadcaster.Tests
             {
                 SaveState("", "");
                 MainForm form = Open();
-                ToolStripMenuItem menuUpdate = Field<ToolStripMenuItem>(form, "toolStripMenuItem");
+                ToolStripMenuItem menuUpdate = Field<ToolStripMenuItem>(form, "toolStripMenuUpdate");
                 Assert.True(Pump(() => menuUpdate.Available));
                 string strUpdate = Field<string>(form, "PathUpdate");
                 File.Delete(strUpdate);
@@ -259,7 +259,7 @@ namespace Broadcaster.Tests
                     SaveState("", "");
                     MainForm form = Open();
                     Pump(() => false, 3);
-                    Assert.False(Field<ToolStripMenuItem>(form, "toolStripMenuItem").Available);
+                    Assert.False(Field<ToolStripMenuItem>(form, "toolStripMenuUpdate").Available);
                     Close(form);
                 });
             }
