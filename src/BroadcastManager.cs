@@ -106,9 +106,9 @@ namespace Broadcaster
 
 
 		public async Task< String > ConnectStation( String strStation, String strLiveURL, 
-			int nBitRate, int nChannels, int nInputDevice, int nOutputDevice, String nStreamName )
+			int nBitRate, int nChannels, int nInputDevice, int nOutputDevice, String strStreamName )
 		{
-			this.StreamName = nStreamName;
+			this.StreamName = strStreamName;
 			bBroadcasting = false;
 			
 			// an encoder left by a connection that failed is not used again
@@ -251,7 +251,7 @@ namespace Broadcaster
 			// A 100 ms stereo 16-bit buffer is 48000 × 0.1 × 4 = 19200 bytes. With 3840-byte
 			// segments (960 stereo frames) that is 5 segments and no remainder. Any remainder
 			// waits in btNotEncodedBuffer for the next callback.
-			int nSegmentCount = (int)Math.Floor( (decimal)btData.Length / (decimal)nSegmentSize );
+			int nSegmentCount = btData.Length / nSegmentSize;
 			int nSegmentsEnd = nSegmentCount * nSegmentSize;
 			int nSegmentLeft = btData.Length - nSegmentsEnd;
 			btNotEncodedBuffer = new byte[nSegmentLeft];
@@ -275,7 +275,7 @@ namespace Broadcaster
 					// Reads a little-endian 16-bit sample and casts it to short to restore the
 					// sign, so bytes 0x00,0x80 give -32768. With fVolumeMult 2.0, a sample of
 					// 20000 becomes 40000 and is clipped to 32767 below.
-					int nValue = (int)((float)(short)(btSegmentData[i] + (btSegmentData[i + 1] << 8)) * fVolumeMult);
+					int nValue = (int)((short)(btSegmentData[i] + (btSegmentData[i + 1] << 8)) * fVolumeMult);
 
 					if( nValue > short.MaxValue )
 						nValue = short.MaxValue;
@@ -390,7 +390,7 @@ namespace Broadcaster
 			OggPacket packet = new OggPacket( new byte[]
 			{ 
 				0x4f, 0x70, 0x75, 0x73, 0x48, 0x65, 0x61, 
-				nBufferMilliseconds, 
+				0x64, 
 				0x01, 
 				(byte)nChannels, 
 				0x00, 0x0f, 
@@ -559,18 +559,18 @@ namespace Broadcaster
 		{
 			Console.WriteLine( "OnLoginRequestSuccessful" );
 			Logger.Log.Info("On Login Request Successful");
-			dynamic stuff = JsonConvert.DeserializeObject(strResponse);
+			dynamic loginResponse = JsonConvert.DeserializeObject(strResponse);
 
 			// Both fields must be present. They are forwarded on the socket as "login" and "hash",
 			// and the server answers with a "login" command.
-			if( stuff.login == null || stuff.password == null )
+			if( loginResponse.login == null || loginResponse.password == null )
 			{
 				return false;
 			}
 			wsTalnotra.SendText( "{" +
 				"\"cmd\":\"login\"," +
-				"\"login\":\"" + stuff.login + "\"," +
-				"\"hash\":\"" + stuff.password + "\"" +
+				"\"login\":\"" + loginResponse.login + "\"," +
+				"\"hash\":\"" + loginResponse.password + "\"" +
 				"}"
 			);
 			return true;
