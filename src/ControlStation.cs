@@ -15,7 +15,7 @@ namespace Broadcaster
 {
     public class ControlStation : UserControl
     {
-        public static ControlStation ctrSt;
+        public static ControlStation controlStation;
         private IContainer components;
         private PictureBox pbBroadcast;
         public PictureBox pbStation;
@@ -26,8 +26,8 @@ namespace Broadcaster
         public ControlStation()
         {
             this.InitializeComponent();
-            // With several cards, ctrSt holds the last one built.
-            ctrSt = this;
+            // With several cards, controlStation holds the last one built.
+            controlStation = this;
         }
         private void pbBroadcast_Click(object sender, EventArgs e)
         {
@@ -35,22 +35,22 @@ namespace Broadcaster
 
             // GetFolderPath adds no trailing separator, hence the leading backslash in the stored
             // path.
-            dynamic obj = JsonConvert.DeserializeObject(File.ReadAllText(GetFolderPath(SpecialFolder.CommonApplicationData) + path_station_list));
+            dynamic stationList = JsonConvert.DeserializeObject(File.ReadAllText(GetFolderPath(SpecialFolder.CommonApplicationData) + path_station_list));
 
-            for (int i = 0; i < obj.channels.Count; i++)
+            for (int i = 0; i < stationList.channels.Count; i++)
             {
                 // Matches on the shown title, exactly; the first match wins. With no match, id and
                 // name keep their earlier values, though stationSelected is already true.
-                if (obj.channels[i].title == labelNameStation.Text)
+                if (stationList.channels[i].title == labelNameStation.Text)
                 {
                     // The assignment's result goes both to BroadcastForm.station and to the
                     // registry.
-                    AI.SetRegValue("stationID", BroadcastForm.station[0] = obj.channels[i].id);
-                    AI.SetRegValue("stationName", BroadcastForm.station[1] = obj.channels[i].title);
+                    AI.SetRegValue("stationID", BroadcastForm.station[0] = stationList.channels[i].id);
+                    AI.SetRegValue("stationName", BroadcastForm.station[1] = stationList.channels[i].title);
                     break;
                 }
             }
-            StationForm.stF.DeleteForms();
+            StationForm.stationForm.DeleteForms();
         }
 
         protected override void Dispose(bool disposing)

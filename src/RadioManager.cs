@@ -37,7 +37,6 @@ namespace Broadcaster
             this.radioList = radioList;
             OnTrack = null;
             wsTalnotra = null;
-            ms =new MemoryStream();
           
             StartPlaying =false;
             ms = null;
@@ -223,15 +222,15 @@ namespace Broadcaster
                 this.playingThread = new Thread((o) =>
                 {
 
-                    Int64 k = 0;
+                    Int64 nBuffered = 0;
                     // Waits until at least 32768 bytes are buffered, checking once a second, or
                     // until the reader has ended with less; a buffer no longer in the field means
                     // playback was stopped while waiting.
-                    while (k < bufferTargetSize && reader.IsAlive)
+                    while (nBuffered < bufferTargetSize && reader.IsAlive)
                     {
                         if (ms != msBuffer)
                             return;
-                        k = msBuffer.Length;
+                        nBuffered = msBuffer.Length;
                         Thread.Sleep(1000);
                     }
                     

@@ -26,7 +26,7 @@ namespace Broadcaster
         protected string PathImageStation = "";
         string path_station = "\\VBroadcaster\\Station\\";
 
-        public static StationForm stF;
+        public static StationForm stationForm;
 
         private IContainer components = null;
         private Label labelStation;
@@ -62,7 +62,7 @@ namespace Broadcaster
                 this.BeginInvoke(new MethodInvoker(() => { ShowReconnectionTextStation(broadcastManager.strReconnectionText, broadcastManager.strTextError); }));
             };
             // The static reference always points to the most recently constructed instance.
-            stF = this;
+            stationForm = this;
 
         }
 
@@ -172,11 +172,11 @@ namespace Broadcaster
                 if (jsonResult.channels[i].logo_url != null)
                 {
                     station.strLogoURL = jsonResult.channels[i].logo_url;
-                    string[] nImageStation = station.strLogoURL.Split('/');
+                    string[] strLogoUrlParts = station.strLogoURL.Split('/');
 
                     // The local logo file is named after the station and the last URL segment. A
                     // URL ending in logo.png is stored as PathImageStation plus "<id>_logo.png".
-                    ImageStation[i] = PathImageStation + station.strID + "_" + nImageStation.Last<string>();
+                    ImageStation[i] = PathImageStation + station.strID + "_" + strLogoUrlParts.Last<string>();
 
                     if (File.Exists(PathImageStation + "StationList"))
                     {
@@ -284,27 +284,27 @@ namespace Broadcaster
         {
             for (int i = 0; i < lstStations.Count; i++)
             {
-                ControlStation a = new ControlStation();
-                a.pbStation.SizeMode = PictureBoxSizeMode.Zoom;
+                ControlStation control = new ControlStation();
+                control.pbStation.SizeMode = PictureBoxSizeMode.Zoom;
                 // A copy of the logo, so the file is not held open and can be downloaded again.
                 if (File.Exists(ImageStation[i]))
                 {
                     using (Bitmap logo = new Bitmap(ImageStation[i]))
                     {
-                        a.pbStation.Image = new Bitmap(logo);
+                        control.pbStation.Image = new Bitmap(logo);
                     }
                 }
 
-                a.labelNameStation.Text = lstStations[i].strTitle;
-                a.labelDiscStation.Text = lstStations[i].strDesc;
+                control.labelNameStation.Text = lstStations[i].strTitle;
+                control.labelDiscStation.Text = lstStations[i].strDesc;
                 // DeleteForms finds cards by these names, so the two must match.
-                a.Name = "Station" + (i + 1);
-                a.Visible = true;
+                control.Name = "Station" + (i + 1);
+                control.Visible = true;
                 // Each card overlaps the previous one by 1 pixel. With a card height of 100, the y
                 // positions are 0, 99 and 198.
-                a.Location = i == 0 ? new Point(0, ControlStation.ctrSt.Size.Height * i) : new Point(0, ControlStation.ctrSt.Size.Height * i - i);
-                a.Size = new Size(panelListStation.Size.Width - 17, a.Size.Height);
-                panelListStation.Controls.Add(a);
+                control.Location = i == 0 ? new Point(0, ControlStation.controlStation.Size.Height * i) : new Point(0, ControlStation.controlStation.Size.Height * i - i);
+                control.Size = new Size(panelListStation.Size.Width - 17, control.Size.Height);
+                panelListStation.Controls.Add(control);
             }
             // Resets the download counters for the next load.
             count = 0;

@@ -84,17 +84,17 @@ namespace Broadcaster
                 {
                     // The two bytes make one sample, whose magnitude counts: FF,FF is -1 and
                     // counts as 1.
-                    int iDataBit = 0;
+                    int iSampleValue = 0;
                     for (int i = 0; i < iSampleSize; ++i)
-                        iDataBit += btNewWaveData[iNewPoint * nSampleWidth * iSampleSize + iRangeSample * iSampleSize + i] * (1 << (i * 8));
-                    if (iDataBit > (1 << (iSampleSize * 8) >> 1))
+                        iSampleValue += btNewWaveData[iNewPoint * nSampleWidth * iSampleSize + iRangeSample * iSampleSize + i] * (1 << (i * 8));
+                    if (iSampleValue > (1 << (iSampleSize * 8) >> 1))
                     {
                         // count backward
-                        fNewPointWeight += (1 << (iSampleSize * 8)) - iDataBit;
+                        fNewPointWeight += (1 << (iSampleSize * 8)) - iSampleValue;
                     }
                     else
                     {
-                        fNewPointWeight += iDataBit;
+                        fNewPointWeight += iSampleValue;
                     }
                 }
                 fNewPointWeight /= nRangeSamples;
